@@ -278,4 +278,60 @@ namespace ModelComponent
         OutOfArea,
         ExternalTravelOnly
     }
+
+    /// <summary>
+    /// Age category codes of the persons "age" column, in ascending order of age; the
+    /// components compare them with "age > 6" for older than 35.
+    /// </summary>
+    public enum AgeTypeEnum
+    {
+        Elementary = 1,
+        MiddleSchool = 2,
+        Grade10 = 3,
+        PostSecondary = 4,
+        Between25And34 = 6,
+        Age35To44 = 7,
+        Age55To64 = 9
+    }
+
+    /// <summary>
+    /// Intrinsic value of the participation alternative that joins the tour.
+    /// </summary>
+    public enum ParticipationEnum
+    {
+        PARTICIPATE = 1
+    }
+
+    /// <summary>
+    /// Purpose codes of tours and stops: home (no activity) and work, as in <see cref="OutingPurposes"/>.
+    /// </summary>
+    public enum LANTEBEXModelPurpose
+    {
+        HomePurpose = OutingPurposes.None,
+        WorkPurpose = OutingPurposes.Work
+    }
+
+    /// <summary>
+    /// Row of the precomputed alternative-specific values: arrival in the AM peak counts 2, departure in the PM peak 1.
+    /// </summary>
+    public enum ArrAmPeakDepPmPeak
+    {
+        ArrNotAM_DepNotPM = 0,
+        ArrNotAM_DepPM = 1,
+        ArrAM_DepNotPM = 2,
+        ArrAM_DepPM = 3,
+        WorkBasedNTours = 0
+    }
+
+    /// <summary>
+    /// Column of the precomputed alternative-specific values: a transit pass counts 1, a transponder 2.
+    /// </summary>
+    public enum PassInformation
+    {
+        NoTransponderNoTransitPass = 0,
+        NotTransponderHasTransitPass = 1,
+        HasTransponderNotHasTransitPass = 2,
+        HasTransponderHasTransitPass = 3,
+        WorkBasedOneTour = 0
+    }
 }

@@ -257,7 +257,7 @@ namespace ModelComponent
             using (hhModeledDataUtility)
             using (outputSummaryByHh.OpenFileForWriting(GetOutputSummaryByHhColumnDefs(outputSummaryByHh)))
             {
-                while (hhDataUtility.GetHouseholdDataForNextZone(out householdsInZone, out zoneId))
+                while (hhDataUtility.GetHouseholdDataForNextZone(ref householdsInZone, ref zoneId))
                 {
                     // Zone ids are taken as 1-based positions in the zone table.
                     IList zone = zonesDataReference.AllData[(int)zoneId - 1] as IList;

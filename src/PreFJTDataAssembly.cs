@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using ModelFramework;
 using ModelFramework.Extensions;
-using Jallaro.AgentFramework.WorkPlace;
 
 namespace ModelComponent
 {
@@ -150,7 +149,7 @@ namespace ModelComponent
             }
             // The three encoded values are reused across persons and passed by reference, so each
             // person's values depend on this call overwriting them in full.
-            personTourDay.ExportBitwiseEncodedValues(ref slotsUsed, ref slotsArriv, ref slotsDeprt);
+            personTourDay.ExportBitwiseEncodedValues(out slotsUsed, out slotsArriv, out slotsDeprt);
 
             outRecord[col_slotsUsed] = slotsUsed;
             outRecord[col_slotsArriv] = slotsArriv;

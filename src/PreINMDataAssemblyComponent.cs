@@ -286,7 +286,7 @@ namespace ModelComponent
                 int? zone = null;
                 // Persons drive the loop. A zone with no persons is never requested from the other
                 // chunkers, and GetMatchingChunk is expected to skip past it.
-                while (personChunker.GetNextChunk(out zoneData, out zone))
+                while (personChunker.GetNextChunk(ref zoneData, ref zone))
                 {
                     //build dictionaries
                     List<IList> HouseholdDataForZone = householdChunker.GetMatchingChunk(zone.Value);

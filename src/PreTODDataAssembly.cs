@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using log4net;
 using ModelComponent;
-using ModelComponent.Util;
 using ModelFramework;
 using ModelFramework.Extensions;
 

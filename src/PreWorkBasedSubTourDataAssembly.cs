@@ -174,7 +174,7 @@ namespace ModelComponent
                 int? hhId = null;
                 // Households are driven by the first-tour file. A household with only second
                 // tours, or only other rows, produces no output.
-                while (DAPFirstTours_hhzon.GetNextChunk(out tourChunk, out hhId))
+                while (DAPFirstTours_hhzon.GetNextChunk(ref tourChunk, ref hhId))
                 {
                     // Second tours are merged into the first-tour chunk of the same household. The
                     // sort that follows then interleaves them by person and tour id.

@@ -103,15 +103,13 @@ namespace ModelComponent
                 case INSTANTIATION_TYPE_MULTIMODEL_COMPONENT:
                     MultiModelComponent mmComponent = multiModelComponentFactory.CreateMultiModelComponent(jsonFileSpec);
                     mmComponent.ModelComponents = new Dictionary<string, ModelComponent>();
-                    // Each submodel's script is run first so its JSON exists, then the submodel is
-                    // built recursively with shared matrix references requested.
+                    // Each submodel is built recursively from its script, with shared matrix
+                    // references requested.
                     foreach (KeyValuePair<string, string> subModelEl in mmComponent.MmcBase.subModels)
                     {
-                        CreateJsonFileFromConfiguration(subModelEl.Value, workingDirectory);
-                        string subModelJsonFileSpec = Path.Combine(workingDirectory, Path.GetFileNameWithoutExtension(subModelEl.Value) + ".json");
                         // The as cast yields null for a submodel that is not a ModelComponent, and
                         // that null is stored.
-                        ModelComponent modelComponent = CreateRunnableComponent(subModelJsonFileSpec, workingDirectory, true) as ModelComponent;
+                        ModelComponent modelComponent = CreateRunnableComponent(subModelEl.Value, workingDirectory, true) as ModelComponent;
                         // Dictionary.Add throws ArgumentException if two submodels share a key.
                         mmComponent.ModelComponents.Add(subModelEl.Key, modelComponent);
                     }

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Diagnostics.CodeAnalysis;
 using ModelFramework;
 using ModelFramework.Extensions;
-using ModelFramework.RPC;
 using Utils;
-using Utils.Extensions;
 using ModelComponent.Extensions;
 
 namespace ModelComponent

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections;
-using Datastore;
 using ModelFramework;
 using Utils;
 using ModelComponent.Extensions;

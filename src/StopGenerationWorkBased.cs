@@ -99,7 +99,6 @@ namespace ModelComponent
 					List<IList> tourDataForZone = tourChunker.GetMatchingChunk(zone.Value);
 
 					// Zone ids are 1-based; the zone list is indexed from 0.
-					Zone zoneData = Zones.AllData[zone.Value - 1];
 
 					foreach (IList household in referenceHousehold)
 					{

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ModelFramework;
+using ModelFramework.Extensions;
 using System.Collections;
 using Utils;
 using System.Diagnostics;

@@ -289,6 +289,29 @@ namespace ModelComponent
             col_output_tourPurpose = outputTours.GetDataOffset("tourPurpose");
         }
 
+        /// <summary>
+        /// Reads the tour purposes this component handles and its switches from 'parameters',
+        /// as TourDestinationChoiceUniversity does; a missing one throws.
+        /// </summary>
+        private bool ReadyToRun()
+        {
+            foreach (var key in new[] { "tourPurposeIds", "fullyJoint", "sizeFunctionIsSegmented" })
+            {
+                if (this.ModelComponentBase.parameters == null || !this.ModelComponentBase.parameters.ContainsKey(key))
+                {
+                    throw new ModelFrameworkException(ModelFrameworkException.Subtype.JsonConfigurationLacksAppropriateParameters, "Missing parameter '" + key + "' in 'parameters' field of configuration file");
+                }
+            }
+            this.tourPurposesToHandle = new HashSet<int>();
+            foreach (var id in this.ModelComponentBase.parameters["tourPurposeIds"] as IEnumerable)
+            {
+                this.tourPurposesToHandle.Add(Int32.Parse(id.ToString()));
+            }
+            this.fullyJointModel = (bool)this.ModelComponentBase.parameters["fullyJoint"];
+            this.sizeFunctionIsSegmented = (bool)this.ModelComponentBase.parameters["sizeFunctionIsSegmented"];
+            return true;
+        }
+
         public override int Run()
         {
             DateTime timeStart = DateTime.Now;

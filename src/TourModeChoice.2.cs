@@ -361,7 +361,7 @@ namespace ModelComponent
                                 // Fully joint tours use the link table for the tour's population
                                 // and keep no single person's rows; personType stays None, which
                                 // is the value written to the stats file.
-                                if ((tourPurpose & OutingPurposes.JointFully) > 0)
+                                if ((tourPurpose & OutingPurposes.FullyJointNMT) > 0)
                                 {
                                     persInTour18Row = null;
                                     persMod18Row    = null;
@@ -438,7 +438,7 @@ namespace ModelComponent
                                 outputMode.WriteRecord(personId, persTourId, nextZone, (int)selectedTourMode);
                                 int modeledZone = nextZone.Value;
                                 // Joint home tours are recorded under zone 0 in the stats output.
-                                if ((tourPurpose & OutingPurposes.JointHome) > 0)
+                                if ((tourPurpose & OutingPurposes.FullyJointNMT) > 0)
                                 {
                                     modeledZone = 0;
                                 }

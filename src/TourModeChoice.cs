@@ -3,12 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
-using Datastore;
-using Configuration;
 using ModelFramework;
 using ModelFramework.Extensions;
 using Utils;
-using DataManager;
 using ModelComponent.Extensions;
 
 namespace ModelComponent
@@ -419,7 +416,7 @@ namespace ModelComponent
         protected override TourMode ImposeLocationIndependentEligibilityConstraintsOnAlternatives(IAlternative[] alternatives)
         {
             TourMode tourMode = base.ImposeLocationIndependentEligibilityConstraintsOnAlternatives(alternatives);
-            if (tourMode != TourMode.InvalidTourMode)
+            if (tourMode != TourMode.None)
             {
                 return tourMode;
             }

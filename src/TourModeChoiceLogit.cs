@@ -7,7 +7,6 @@ namespace ModelComponent {
     using System.Collections.Generic;
     using ModelFramework;
     using ModelFramework.ModelComponents;
-    using ModelComponent;
     using ModelFramework.Extensions;
     using System.Collections.Concurrent;
     using System.Threading.Tasks;
@@ -16,6 +15,11 @@ namespace ModelComponent {
     #endregion
 
     public abstract class TourModeChoiceLogit : NestedModelComponent, ILogsum {
+
+        /// <summary>
+        /// Mode-choice logits are used through ChooseMode and the logsum methods; they are not run on their own.
+        /// </summary>
+        public override int Run() => throw new NotSupportedException();
 
         #region Fields / Properties
 

@@ -259,7 +259,7 @@ namespace ModelComponent
         {
             TourMode constraint;
             constraint = base.ImposeLocationIndependentEligibilityConstraintsOnAlternatives(alternatives);
-            if (constraint != TourMode.NotConstrained)
+            if (constraint != TourMode.None)
             {
                 return constraint;
             }
@@ -337,7 +337,7 @@ namespace ModelComponent
             int tourPurposeColumn = columnMap[col_tour_tourPurp].Value;
             // Setting both counts to 1 keeps two-person shared ride open in the eligibility check,
             // since 1 is below 2; this writes into the caller's input row.
-            if  (((int)OutingPurposes.SchoolEscortWithChildren) == inputRow.GetInt(tourPurposeColumn))
+            if  (((int)OutingPurposes.SchoolEscort) == inputRow.GetInt(tourPurposeColumn))
             {
                 inputRow[columnMap[col_tours_nEscIn].Value] = 1;
                 inputRow[columnMap[col_tours_nEscOut].Value] = 1;

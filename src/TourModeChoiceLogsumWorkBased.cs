@@ -244,7 +244,7 @@ namespace ModelComponent {
             // Only when the base constraints leave the choice to the logsum are the work-based
             // rules applied. Any forced outcome is returned unchanged.
             TourMode noAlternativeChosen = base.ImposeLocationIndependentEligibilityConstraintsOnAlternatives(alternatives);
-            if (noAlternativeChosen != TourMode.UseLogsum) {
+            if (noAlternativeChosen != TourMode.None) {
                 return noAlternativeChosen;
             }
             double[] tour = Tours.FirstRow();                 

@@ -8,8 +8,6 @@ namespace ModelComponent
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
-    using Utils;
-    using ModelFramework.Derived_Output;
 
     /// <summary>
     /// Shared time-of-day logic: travel time and cost from each origin and destination, and AM/PM

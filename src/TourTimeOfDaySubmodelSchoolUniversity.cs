@@ -1,5 +1,4 @@
 using ModelComponent.Extensions;
-using ModelComponent.Util;
 using ModelFramework;
 using ModelFramework.Extensions;
 using System;

@@ -2,7 +2,6 @@ namespace ModelComponent {
     using System;
     using System.Collections;
     using System.Collections.Generic;
-    using ModelComponent.Extensions;
     using ModelFramework;
     using Utils;
     using ModelFramework.Extensions;

@@ -2,9 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ModelComponent;
-using ModelComponent.Coordination;
-using ModelComponent.Util;
-using ModelComponent.Components;
 using ModelFramework;
 using ModelFramework.Extensions;
 using Utils;
@@ -320,13 +317,13 @@ namespace ModelComponent
 
 		/// <summary>
 		/// Starts from the base class's constraints. If the base already settled on a mode
-		/// (anything other than NotApplicable), that result is returned untouched and none of the
+		/// (anything other than None), that result is returned untouched and none of the
 		/// passenger or escort rules below are applied.
 		/// </summary>
 		protected override TourMode ImposeLocationIndependentEligibilityConstraintsOnAlternatives ( IAlternative[] alternatives )
 		{
 			TourMode firstAvailableMode = base.ImposeLocationIndependentEligibilityConstraintsOnAlternatives ( alternatives );
-			if ( firstAvailableMode != TourMode.NotApplicable ) {
+			if ( firstAvailableMode != TourMode.None ) {
 				return firstAvailableMode;
 			}
 

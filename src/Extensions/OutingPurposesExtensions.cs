@@ -22,12 +22,12 @@ namespace ModelComponent.Extensions
   
         public static bool IsFullyJointPurpose(this OutingPurposes purpose)
         {
-            return (purpose & OutingPurposes.FullyJoint) > 0;
+            return (purpose & OutingPurposes.FullyJointNMT) > 0;
         }
 
         public static bool IsWorkBasedPurpose(this OutingPurposes purpose)
         {
-            return (purpose & OutingPurposes.WorkBasedSubtour) > 0;
+            return (purpose & OutingPurposes.WorkBased) > 0;
         }
 
         public static bool IsEscort(this OutingPurposes purpose)
@@ -37,7 +37,7 @@ namespace ModelComponent.Extensions
 
         public static bool IsIndNonMndPurpose(this OutingPurposes purpose)
         {
-            return (purpose & OutingPurposes.IndividualNonMandatory) > 0;
+            return (purpose & OutingPurposes.IndNonMnd) > 0;
         }
 
         public static bool IsCompoundPurpose(this OutingPurposes purpose)

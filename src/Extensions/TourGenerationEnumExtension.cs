@@ -11,7 +11,7 @@ namespace ModelComponent.Extensions
         /// <summary>
         /// returns an array of the number of [meal][shop][perbus][socrec][escort][work] subtours 
         /// </summary>
-        public static int[] GetSubTourArray(TourGenerationEnum tge)
+        public static int[] GetSubTourArray(this TourGenerationEnum tge)
         {
             // Each case returns a new six-element array, so a caller can change its copy without
             // affecting later calls. Every row sums to the total number of tours in the
