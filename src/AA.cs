@@ -143,13 +143,12 @@ namespace ModelComponent
                 foreach (ArrayToArrayMap map in durableHhMap)
                     flag |= u.CopyArrayRange(inputDataRowList, durableValues, map);
 
-                // The zone id is used as a positional index into the zone table, so zone rows must
-                // be ordered so that row n is zone n. Id -1 skips the zone terms, leaving the
-                // previous household's zone values in the vector.
+                // Zone rows are ordered by zone id, so zone z is row z - 1. Id -1 skips the zone
+                // terms, leaving the previous household's zone values in the vector.
                 if (zoneId != externalZoneId)  // can't index by this key (zoneId) because it's not a valid dictionary which we used to do - the zone column was formerly the index
                 {
                     foreach (ArrayToArrayMap map in durableZoneMap)
-                        flag |= u.CopyArrayRange(zoneDataLookupTable[zoneId] as IList, durableValues, map);
+                        flag |= u.CopyArrayRange(zoneDataLookupTable[zoneId - 1] as IList, durableValues, map);
                 }
 
                 // assign the durability flag - when false, the recalc class will not execute
@@ -165,7 +164,7 @@ namespace ModelComponent
                     try
                     {
                         foreach (ArrayToArrayMap map in transientZoneMap)
-                            u.CopyToDoubleArray(zoneDataLookupTable[zoneId] as IList, mutableValues, map);
+                            u.CopyToDoubleArray(zoneDataLookupTable[zoneId - 1] as IList, mutableValues, map);
                     }
                     catch (Exception ex)
                     {
