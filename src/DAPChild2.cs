@@ -42,9 +42,7 @@ namespace ModelComponent
             col_persons_hchild2 = DataReferenceExtensions.GetDataOffset(persons, "hchild2");
             col_persons_hchild3 = DataReferenceExtensions.GetDataOffset(persons, "hchild3");
             col_persons_ageCat = DataReferenceExtensions.GetDataOffset(persons, "age");
-            // The "hhinc5s" field is filled from the "hadults" column; the value is used below as
-            // an income category.
-            col_persons_hhinc5s = DataReferenceExtensions.GetDataOffset(persons, "hadults");
+            col_persons_hhinc5s = DataReferenceExtensions.GetDataOffset(persons, "hhinc5s");
 
 
         }

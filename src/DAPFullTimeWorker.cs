@@ -142,9 +142,9 @@ namespace ModelComponent
             personsData.GetInt(col_persons_hchild2);
             var hchild3 = personsData.GetInt(col_persons_hchild3);
 
-            // True when the female column is 0. Both derivedValuesList[4] and the interactions at
+            // True when the female column is 1. Both derivedValuesList[4] and the interactions at
             // 6, 15 and 16 are built on this value.
-            var female = personsData.GetInt(col_persons_female) == 0;
+            var female = personsData.GetInt(col_persons_female) == 1;
             var houseHasChildren = personsData.GetInt(col_persons_hchildren) > 0;
 
             // This is true on the first call, since prior_houseHasChildren has no value yet, and

@@ -75,7 +75,7 @@ namespace ModelComponent
             var nC2_SAH = currentSubmodelResults[srMap["nC2_SAH"]];
 
             int hhInc = currentPersons.GetInt(col_persons_hhinc5s);
-            bool isFemale = currentPersons.GetInt(col_persons_female) == 0;
+            bool isFemale = currentPersons.GetInt(col_persons_female) == 1;
             bool hasChildren = (currentPersons.GetInt(col_persons_hchildren) > 0);
 
             // True when income class or the presence of children differs from the previous call,
