@@ -275,21 +275,10 @@ namespace ModelFramework
     /// <summary>
     /// A grid of constants given in the configuration, read as Data[row][column].
     /// </summary>
-    public class ConstantsGridDataReference<T> : DataReferenceBase
+    public class ConstantsGridDataReference<T> : ConstantDataReference<T>
     {
-        public ConstantsGridDataReference(string name, IList<string> dataNames, T[][] data)
+        public ConstantsGridDataReference(string name, IList<string> dataNames, T[][] data) : base(name, dataNames, data)
         {
-            Name = name;
-            DataNames = dataNames;
-            Data = data;
-        }
-
-        public T[][] Data { get; private set; }
-
-        public override IList AllData
-        {
-            get { return Data; }
-            set { Data = (T[][])value; }
         }
     }
 
