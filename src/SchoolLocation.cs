@@ -119,6 +119,7 @@ public class SchoolLocation:ModelComponent,ISizeFunctionConsumer,ISegmented,ILog
 		List<string> errors;
 		if (! ValidateExpectedInputFields(ExpectedDataNames, this, out errors))
 		{
+			errors.ForEach(Console.WriteLine);
 			return false;
 		}
 		if(this.ModelComponentBase.parameters == null || !this.ModelComponentBase.parameters.ContainsKey("MdPmSplitThreshold"))
@@ -535,7 +536,7 @@ public class SchoolLocation:ModelComponent,ISizeFunctionConsumer,ISegmented,ILog
 	/// <summary>
 	/// For each key, reads the property of that name by reflection and compares its data names to
 	/// the expected list, ignoring case. A missing property or a null reference makes this throw.
-	/// The errors are gathered, but the caller only uses the result.
+	/// The errors are gathered for the caller to print.
 	/// </summary>
 	private bool ValidateExpectedInputFields(Dictionary<string, string[]> expectedDataNamesByDataRef, ModelComponent component, out List<string> errors)
 	{

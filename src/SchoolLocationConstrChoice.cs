@@ -113,7 +113,7 @@ namespace ModelComponent
 
             int outputZoneOffset = results.GetDataOffset("personId");
             int outputHhZoneOffset = results.GetDataOffset("hhId");
-            int outHhZonOffset = results.GetDataOffset("hhZon");
+            int outHhZonOffset = results.GetDataOffset("homeZoneId");
             int outputZonAltOffset = results.GetDataOffset("schZoneId");
             int outputSchTypeOffset = results.GetDataOffset("schType");
 

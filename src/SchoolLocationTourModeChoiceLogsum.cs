@@ -429,7 +429,7 @@ namespace ModelComponent
                         hasTransitPass);
                     break;
                 case "pop_density_dest":
-                    result = DeriveEmplomentDensityDest(location);
+                    result = DerivePopulationDensityDest(location);
                     break;
                 case "waitLt10":
                     // The wait bands are half-open. For example, a wait of 10 gives waitLt10 = 0
