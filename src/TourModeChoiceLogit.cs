@@ -540,11 +540,12 @@ namespace ModelComponent {
                 }                
 
                 CurrentZone                                                 = currentOriginZoneOneBased;
-                // In choice mode the shared matrices follow the origin only when it changes. This
-                // must happen before eligibility checks and DeriveValue read CurrentRows.
-                foreach (var matrixReferenceInSharedMatrixReferenceList in MatrixReferences.Values) {
-                    matrixReferenceInSharedMatrixReferenceList.CurrentZone  = CurrentZone;
-                }
+            }
+            // The matrices are shared with the other submodels, which may have moved them to
+            // another origin, so they follow this origin on every call. This must happen before
+            // eligibility checks and DeriveValue read CurrentRows.
+            foreach (var matrixReferenceInSharedMatrixReferenceList in MatrixReferences.Values) {
+                matrixReferenceInSharedMatrixReferenceList.CurrentZone      = CurrentZone;
             }
 
             // Segment coefficient updates feed DurablesChanged, so a change of segment also forces

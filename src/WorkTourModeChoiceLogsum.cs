@@ -253,8 +253,8 @@ namespace ModelComponent
 			Int32 nMndHalfTour2School = Convert.ToInt32 ( half_tour2[this.col_halfTour_nSchool] );
 			Int32 nMndHalfTour2Univer = Convert.ToInt32 ( half_tour2[this.col_halfTour_nUniver] );
 
-			// Outbound (half tour 1) stops are counted as work-type stops plus all other purposes.
-			// Both sums are added together into nMndStopsHt12.
+			// Stops of each half tour are split into work, school and university stops and stops of
+			// all other purposes; nMndStopsHt12 and nNMStopsHt12 count them over both half tours.
 			Int32 nMndWork = nMndHalfTour1Work + nMndHalfTour1School + nMndHalfTour1Univer;
 			Int32 nMndMeal = nMndHalfTour1Meal + nMndHalfTour1PerBus + nMndHalfTour1Social + nMndHalfTour1Escort + nMndHalfTour1SchEsc + nMndHalfTour1Shop;
 			Int32 nMndHalfTour2WorkSchoolUnivers = nMndHalfTour2Work + nMndHalfTour2School + nMndHalfTour2Univer;
@@ -301,8 +301,8 @@ namespace ModelComponent
 			derivedDurables[this.col_derivedDurables_ageGt35] = ageType > 6 ? 1 : 0;
 			derivedDurables[this.col_derivedDurables_ageGt65] = ageType > 9 ? 1 : 0;
 			derivedDurables[this.col_derivedDurables_male] = nGender == 1 ? 1 : 0;
-			derivedDurables[this.col_derivedDurables_nMndStopsHt12] = nMndWork + nMndMeal;
-			derivedDurables[this.col_derivedDurables_nNMStopsHt12] = nMndHalfTour2WorkSchoolUnivers + nMndRestStuff;
+			derivedDurables[this.col_derivedDurables_nMndStopsHt12] = nMndWork + nMndHalfTour2WorkSchoolUnivers;
+			derivedDurables[this.col_derivedDurables_nNMStopsHt12] = nMndMeal + nMndRestStuff;
 			derivedDurables[this.col_derivedDurables_arrivalAM] = isAMPeak ? 1 : 0;
 			derivedDurables[this.col_derivedDurables_returnPM] = isPMPeak ? 1 : 0;
 			derivedDurables[this.col_derivedDurables_mixDensOrigin] = zoneMixedDensity;
