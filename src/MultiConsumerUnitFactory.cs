@@ -189,10 +189,7 @@ namespace ModelComponent
                             {
                                 IAlternative current_alt = alternatives[altIndex];
                                 if ( current.UpdateCoefficientsForAlternative( current_alt, altIndex ) ) {
-                                    // UpdateCoefficientsForAlternative is called twice when it
-                                    // reports a change; the result of the second call is what sets
-                                    // segmentationChanged.
-                                    segmentationChanged |= current.UpdateCoefficientsForAlternative( current_alt, altIndex );
+                                    segmentationChanged = true;
                                 }
                             }
                         }                   

@@ -580,7 +580,7 @@ namespace ModelComponent
                             locationValues[i, col_LOCATIONSET_distSquared] = distance * distance;
                             locationValues[i, col_LOCATIONSET_distCubed] = distance * distance * distance;
                             locationValues[i, col_LOCATIONSET_logRTdist_segmented_hhSize] = logDistance;
-                            locationValues[i, col_LOCATIONSET_logRTdist_ageLt18] = ageLessThan18 ? 1 : 0;
+                            locationValues[i, col_LOCATIONSET_logRTdist_ageLt18] = ageLessThan18 ? logDistance : 0;
                         }
                         if (lastOriginZone != originZoneId)
                         {
@@ -824,8 +824,9 @@ namespace ModelComponent
             // The index is at most 15 because the probability array has exactly
             // N_SIMULATED_TIME_PERIODS squared entries.
             int[] arrivalDeparturePair = arrivalDeparturePairsByPurposeAndSimulationDistribution[timeOfDayProbIndex];
-            arrival = arrivalDeparturePair[0];
-            departure = arrivalDeparturePair[1];
+            // The pair holds time slots; the logsum's Tours take clock times.
+            arrival = ((TimeSlot)arrivalDeparturePair[0]).ToMidnightBased24HrTime();
+            departure = ((TimeSlot)arrivalDeparturePair[1]).ToMidnightBased24HrTime();
         }
 
         //Properties

@@ -423,16 +423,16 @@ namespace ModelComponent
                                 derivedDurableSizeFnReferenceData[col_derivedValuesForSizeFn_tourPurpose] = (int)tourPurpose;
                                 // The compound segment combines purpose and worker type. The base
                                 // is 1 for work purposes and 2 otherwise, plus 10 for full-time
-                                // workers and 30 in the final branch. A full-time worker on a work
-                                // purpose gives 11, and a non-work tour reaching the last branch
-                                // gives 32.
+                                // workers, 20 for part-time workers and 30 for everyone else. A
+                                // full-time worker on a work purpose gives 11, and a part-time
+                                // worker on a non-work tour gives 22.
                                 int lastCompoundSegment = tourPurpose.IsWorkPurpose() ? 1 : 2;
                                 //Options for secondary types:
                                 if (personType.IsFTW())
                                 {
                                     lastCompoundSegment += 10;
                                 } 
-                                else if (personType.IsFTW())
+                                else if (personType == PersonType.PartTimeWorker)
                                 {
                                     lastCompoundSegment += 20;
                                 }

@@ -225,7 +225,7 @@ namespace ModelComponent
                                 IAlternative alternative = alternatives[alt];
                                 if (segDef.UpdateCoefficientsForAlternative(alternative, alt))
                                 {
-                                    needsRecalcForDurables |= segDef.UpdateCoefficientsForAlternative(alternative, alt);
+                                    needsRecalcForDurables = true;
                                 }
                             }
                         }
