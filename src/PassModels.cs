@@ -236,9 +236,10 @@ namespace ModelComponent
                                 {
                                     int hhId = Convert.ToInt32(householdData[col_hhBase_hhid]);
                                     subModelHouseholdBaseDataRef.CopyMappedDataFromSource(0, householdBaseMap, householdData);
-                                    // Null when no modeled row matches hhId; that null is then
-                                    // passed to the computed-value update.
+                                    // Null when no modeled row matches hhId; the submodel row and
+                                    // the computed-value update then get zeros.
                                     IList modeledHouseholdData = households.Find(x => x.GetInt(col_hhModeled_hhId) == hhId);
+                                    subModelHouseholdModeledDataRef.CopyMappedDataFromSource(0, householdModeledMap, modeledHouseholdData ?? new object[householdModeledDataRef.GetRowLength()]);
 
                                     var personRows = householdDataUtiltiy.GetRelatedItemsForHousehold(hhId);
                                     // Counts per household; both are reset for each household.

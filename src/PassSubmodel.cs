@@ -93,13 +93,13 @@ namespace ModelComponent
         /// <returns>0 for success</returns>
         public override int Run()
         {
-            // This becomes true if any durable copy reports a change, and only then are the cached
-            // durable utilities recomputed.
+            // This becomes true if the segment coefficients or any durable copy change, and only
+            // then are the cached durable utilities recomputed.
             bool durablesChanged = false;
             //get any durable data references that haven't been sorted into segmentations yet and use them if possible
             if (this is ISegmented)
             {
-                (this as ISegmented).UpdateSegmentations(this.alternatives);
+                durablesChanged = (this as ISegmented).UpdateSegmentations(this.alternatives);
             }
 
             IDataReference dataRef;

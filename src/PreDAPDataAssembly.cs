@@ -193,14 +193,17 @@ namespace ModelComponent
                                     return Convert.ToInt32(x[col_cars_hhid]) == hhid;
                                 });
 
-                            // If no car record matches the household, these three columns are not
-                            // written and offset does not move. The later columns then shift left
-                            // by three and the last three output columns stay null.
+                            // If no car record matches the household, these three columns stay
+                            // blank and the later columns keep their places.
                             if (cardata != null)
                             {
                                 morphedRecord[offset++] = cardata[col_cars_nCars];
                                 morphedRecord[offset++] = cardata[col_cars_noCarsInHh];
                                 morphedRecord[offset++] = cardata[col_cars_wkGtCarGt0];
+                            }
+                            else
+                            {
+                                offset += 3;
                             }
 
                             IList workplace = null;
