@@ -645,14 +645,6 @@ namespace ModelComponent
                                     locationValuesTables[d, this.offset_locationValueLnDist] = rtLnDistRow[d];
                                     // The one-way distance is doubled to give a round trip.
                                     locationValuesTables[d, this.offset_locationValueRtDist] = rtDistRow[d] * 2.0;
-                                    if (FreeCarCondition == 1)
-                                    {
-                                        locationValuesTables[d, this.offset_locationValueTWACC] = transitAccessRow[d];    
-                                    }
-                                    else
-                                    {
-                                        locationValuesTables[d, this.offset_locationValueTWACC] = 0.0;
-                                    }
                                 }
                                 // Clears the previous origin's intrazonal flag, so only the
                                 // current home zone carries a 1.
@@ -663,6 +655,12 @@ namespace ModelComponent
 
                                 // notice that we always set the intracounty/local value even if the highway path artificially disallowed intracounty travel.
                                 locationValuesTables[hhZoneOrigin, this.offset_locationValueIntraz] = 1;
+                            }
+                            // Transit access counts only where the household has a free car; that
+                            // differs between households of one zone, so it is set for each person.
+                            for (int d = 0; d < NZONES; ++d)
+                            {
+                                locationValuesTables[d, this.offset_locationValueTWACC] = FreeCarCondition == 1 ? transitAccessRow[d] : 0.0;
                             }
 
                             //
