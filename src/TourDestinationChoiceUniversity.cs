@@ -333,6 +333,8 @@ namespace ModelComponent
             int numHouseholds = households.AllData.Count;
 
             var outputColumnSet = this.GetOutputColumnSet(outputTours[0]);
+            // The work-zone flag in locationValues outlives a file, so its zone is kept across both.
+            Int32 currentWorkZoneId = NO_ZONE;
 
             // Loop over tour categories, and do TDC for each
             for (int tourIndex = 0; tourIndex < tours.Length; tourIndex++)
@@ -342,11 +344,9 @@ namespace ModelComponent
                 var outputToursDbfReference = outputTours[tourIndex];
 
                 // These trackers start with values that no real id can equal, so the first tour of
-                // each file always triggers the household and home-zone lookups. The work zone
-                // starts as NO_ZONE, so nothing is cleared on the first tour.
+                // each file always triggers the household and home-zone lookups.
                 Int32 currentHouseholdId = Int32.MinValue;
                 Int32 currentHomeZoneId = Int32.MinValue;
-                Int32 currentWorkZoneId = NO_ZONE;
 
                 try
                 {
@@ -470,7 +470,7 @@ namespace ModelComponent
                             {
                                 if (this.sizeFunctionIsSegmented)
                                 {
-                                    (this.sizeFunction as SizeFunctionWithSegmentation).SetCurrentSegmentationValue("Zones", (IList)zones.AllData[homeZoneId]);
+                                    (this.sizeFunction as SizeFunctionWithSegmentation).SetCurrentSegmentationValue("Zones", (IList)zones.AllData[homeZoneIndex]);
                                 }
 
                                 var zoneToZone = zones.AllData[homeZoneIndex];

@@ -63,7 +63,8 @@ namespace ModelComponent {
                             var parDeparture = (submodel as TourTimeOfDaySubmodelWorkBased).ParentDeparture;
                                 
                             SetPrecomputesInSubmodel(submodel, ref soaCntForBg, ref soaCntForTrct);
-                            submodel.Run();
+                            // A result of -1 means no time was assigned; that subtour is not written.
+                            if (submodel.Run() == -1) continue;
                             WriteTour(OutputTours as DbfDataReference, tour, prevTourIndexToOutputTourIndex, submodel.ArrivalInterval, submodel.DepartureInterval, parArrival, parDeparture);
                             ++tourCount;
                             // These are running means: mean += (x - mean) / n. For example,

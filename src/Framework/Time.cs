@@ -147,18 +147,25 @@ namespace ModelFramework
 
         public void AddChildSchedule(PersonTourDaySlots slots) => AddPerson(slots, false);
 
-        /// <summary>The union of the added schedules: what a tour taken by all of them has to fit around.</summary>
+        /// <summary>
+        /// The union of the added schedules: what a tour taken by all of them has to fit around. A
+        /// slot can be shared as an end slot only if it is that same kind of end slot for every
+        /// member using it; a slot some member is in the middle of a tour (or that is an arrival for
+        /// one and a departure for another) is marked as both, so no tour may end in it.
+        /// </summary>
         public PersonTourDaySlots GenerateEntourageSlotUsage()
         {
-            ulong used = 0, arrival = 0, departure = 0;
+            ulong used = 0, onlyArrival = 0, onlyDeparture = 0, blocked = 0;
             foreach (var person in Everyone())
             {
                 person.ExportBitwiseEncodedValues(out ulong u, out ulong a, out ulong d);
                 used |= u;
-                arrival |= a;
-                departure |= d;
+                onlyArrival |= a & ~d;
+                onlyDeparture |= d & ~a;
+                blocked |= u & ~(a ^ d);
             }
-            return new PersonTourDaySlots(used, arrival, departure);
+            blocked |= onlyArrival & onlyDeparture;
+            return new PersonTourDaySlots(used, onlyArrival | blocked, onlyDeparture | blocked);
         }
 
         /// <summary>Longest window free for every added member.</summary>
