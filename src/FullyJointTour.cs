@@ -369,9 +369,9 @@ namespace ModelComponent
                         }
 
                         // With joint tours, there are a number of outputs to generate.
-                        GenerateOutputData(toursWithParticipants, outputTours, personsInHhModeledSorted, outputPersonToursLinkTable, hhId, (int)zoneId, modelResults);
+                        GenerateOutputData(toursWithParticipants, outputTours, personsInHhModeledSorted, outputPersonToursLinkTable, hhId, (int)zoneId, modelResults, personsInHhBase, personsInHhModeled);
 
-                        GenerateHouseholdSummaryData(toursWithParticipants, personsInHhBaseSorted, personsInHhModeledSortedList, outputSummaryByHh, true);
+                        GenerateHouseholdSummaryData(toursWithParticipants, personsInHhBase, personsInHhModeled, outputSummaryByHh, true);
 
                     } // for each household in this zone
 
@@ -655,14 +655,16 @@ namespace ModelComponent
          * For every joint tour, will generate an output table for tour by hhId by tourPurpose (tourId)
          * and then another output table for tourParticty (pk1) by personId by hhId by tourId (fk1 relation to tour) and person attributes that are of interest to join
          */
-        private void GenerateOutputData(List<Pair<OutingPurposes, List<IList>>> toursWithParticipants, DbfDataReference outputTours, List<Pair<IList, IList>> sortedPersonsInHh, DbfDataReference outputPersonToursLinkTable, int hhId, int zoneId, object chosenAlternative)
+        private void GenerateOutputData(List<Pair<OutingPurposes, List<IList>>> toursWithParticipants, DbfDataReference outputTours, List<Pair<IList, IList>> sortedPersonsInHh, DbfDataReference outputPersonToursLinkTable, int hhId, int zoneId, object chosenAlternative, List<IList> personsInHhBase, List<IList> personsInHhModeled)
         {
             object[] tourRow = new object[outputTours.GetRowLength()];
             object[] personInTourRow = new object[outputPersonToursLinkTable.GetRowLength()];
 
             Dictionary<int, int> personId2OffsetInSortedPersonList = new Dictionary<int, int>();
 
-            int anySah=0;
+            // Stay-at-home children are inactive and so not in the sorted list; all members are searched.
+            int anySah = personsInHhModeled.Any(pm => (DailyActivityPatternEnum)pm[col_personModeled_dapId] == DailyActivityPatternEnum.StayAtHome
+                && ((PersonType)personsInHhBase.Find(pb => pb.GetInt(col_personBase_personId) == pm.GetInt(col_personModeled_personId))[col_personBase_ptype2]).IsChild()) ? 1 : 0;
             int sortedCnt = sortedPersonsInHh.Count;
             int nPatternMandInFullHousehold = 0;
             int offset = 0;
@@ -671,10 +673,6 @@ namespace ModelComponent
                 int personId = Convert.ToInt32(pr.A[col_personBase_personId]);
                 PersonType ptype = (PersonType)pr.A[col_personBase_ptype2];
                 DailyActivityPatternEnum dap = (DailyActivityPatternEnum)pr.B[col_personModeled_dapId];
-                // The xC123_SAH flag is copied onto every link row, but in this loop anySah can
-                // only be set by members the sorted list contains.
-                if (dap == DailyActivityPatternEnum.StayAtHome && ptype.IsChild())
-                    anySah = 1;
                 if (dap.IsMandatoryPattern())
                     nPatternMandInFullHousehold++;
                 personId2OffsetInSortedPersonList.Add(personId, offset++);

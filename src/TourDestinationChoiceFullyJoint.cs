@@ -937,8 +937,9 @@ namespace ModelComponent
             double arrival;
             double departure;
             SimulateArrivalAndDepatureTourPeriods(out arrival, out departure, randomOffset);
-            tourRecord[col_logsumTour_arrival] = arrival;
-            tourRecord[col_logsumTour_departure] = departure;
+            // The pairs are time slots; the logsum reads clock times (ToTimeSlotFrom24HrTime).
+            tourRecord[col_logsumTour_arrival] = ((TimeSlot)(int)arrival).ToMidnightBased24HrTime();
+            tourRecord[col_logsumTour_departure] = ((TimeSlot)(int)departure).ToMidnightBased24HrTime();
 
             IDataReference HalfTourRef = TourModeChoiceLogsum.DataReferences["HalfTour1"];
 
@@ -955,7 +956,7 @@ namespace ModelComponent
 
             for (int a = 1; a <= stops1; a++)
             {
-                int stopOption1 = monteCarlo.ChooseAmongWeightedAlternatives(stopPurposeDistributionArray[0], 1.0, randomOffset);
+                int stopOption1 = monteCarlo.ChooseAmongWeightedAlternatives(stopPurposeDistributionArray[0], 1.0, randomOffset + a);
                 // The map turns a purpose position in StopPurposeDistribution into a HalfTour1
                 // column offset. A drawn purpose with no entry (anything other than the eight
                 // names added in GetColumnOffsets) throws KeyNotFoundException.
@@ -964,7 +965,7 @@ namespace ModelComponent
 
             for (int a = 1; a <= stops2; a++)
             {
-                var stopOption2 = monteCarlo.ChooseAmongWeightedAlternatives(stopPurposeDistributionArray[1], 1.0, randomOffset);
+                var stopOption2 = monteCarlo.ChooseAmongWeightedAlternatives(stopPurposeDistributionArray[1], 1.0, randomOffset + stops1 + a);
                 stopCountsByHalfTour[1][mapStopPurposeDistributionToLogsumHalfTourColumns[stopOption2]]++;
             }
 
