@@ -529,8 +529,8 @@ namespace ModelComponent
                                     //For each tour InputDataStop in chunk (data for one HT or WB tour):
                                     foreach (IList tour in stopDataSplitByHT)
                                     {
-                                        int personId = tour.GetInt(col_tours_personId);
-                                        int persTourId = tour.GetInt(col_tours_persTourId);
+                                        int personId = tour.GetInt(isWorkBased ? col_toursWb_personId : col_tours_personId);
+                                        int persTourId = tour.GetInt(isWorkBased ? col_toursWb_persTourId : col_tours_persTourId);
                                         // The index is tied to the person and tour rather than the
                                         // processing order, so draws stay stable when chunks run
                                         // in parallel. The offset keeps this component's draws
@@ -547,8 +547,8 @@ namespace ModelComponent
                                             continue; 
                                         }
 
-                                        int hhId = tour.GetInt(col_tours_hhId);
-                                        OutingPurposes tourPurpose = (OutingPurposes)tour.GetInt(col_tours_tourPurp);
+                                        int hhId = tour.GetInt(isWorkBased ? col_toursWb_hhId : col_tours_hhId);
+                                        OutingPurposes tourPurpose = (OutingPurposes)tour.GetInt(isWorkBased ? col_toursWb_tourPurp : col_tours_tourPurp);
 
                                         bool isWorkPurpose = tourPurpose.IsWorkPurpose();
                                         bool isSchoolPurpose = tourPurpose == OutingPurposes.School;
@@ -560,9 +560,9 @@ namespace ModelComponent
 
                                         int origZone = tour.GetInt(originZoneCol[htOrWb]);
                                         int originZoneZeroBased = origZone - 1;
-                                        TimeSlot arrTimeSlot = tour.GetDouble(col_tours_arrival).ToTimeSlotFrom24HrTime();
+                                        TimeSlot arrTimeSlot = tour.GetDouble(isWorkBased ? col_toursWb_arrival : col_tours_arrival).ToTimeSlotFrom24HrTime();
                                         TravelPeriod departArrTravelPeriod = arrTimeSlot.ToTravelPeriod();
-                                        TimeSlot depTimeSlot = tour.GetDouble(col_tours_departure).ToTimeSlotFrom24HrTime();
+                                        TimeSlot depTimeSlot = tour.GetDouble(isWorkBased ? col_toursWb_departure : col_tours_departure).ToTimeSlotFrom24HrTime();
                                         TravelPeriod departDepTravelPeriod = depTimeSlot.ToTravelPeriod();
 
                                         IList tourModeRow =
@@ -577,7 +577,7 @@ namespace ModelComponent
                                         double genTimeCoefficientByTourPurpose = double.NaN;
                                         GetVehicleFactors(tourPurpose, out outOfVehicleFactor, out genTimeCoefficientByTourPurpose);
 
-                                        int tourDestinationZone = tour.GetInt(col_tours_destZoneId);
+                                        int tourDestinationZone = tour.GetInt(isWorkBased ? col_toursWb_destZoneId : col_tours_destZoneId);
 
                                         // Work-based tours each have their own origin zone. The
                                         // origin-dependent rows are reloaded only when that zone
@@ -737,7 +737,7 @@ namespace ModelComponent
                                                 if (stopPurpose == OutingPurposes.School)
                                                 {
                                                     priorDestinationZone = anchorStopDestZone;
-                                                    anchorStopDestZone = tour.GetInt(col_tours_destZoneId); //hard set to tourDestZone
+                                                    anchorStopDestZone = tourDestinationZone; //hard set to tourDestZone
                                                     anchorStopDestZoneZeroBased = anchorStopDestZone - 1;
                                                 }
                                                 else //regular business
@@ -914,7 +914,7 @@ namespace ModelComponent
                                                                                     }
                                                     });
 
-                                                    SetZoneSpecificLocationValues(locationValues, isHT1, tour, stop, tourMode, originZoneZeroBased, anchorStopDestZoneZeroBased, tourDestinationZone);
+                                                    SetZoneSpecificLocationValues(locationValues, isHT1, tourPurpose, stop, tourMode, originZoneZeroBased, anchorStopDestZoneZeroBased, tourDestinationZone);
 
                                                     // The segmentation is reapplied only when a value
                                                     // changed. Setting TransientValues to null then
@@ -976,7 +976,7 @@ namespace ModelComponent
                                                 // never passed through.
                                                 outputStopsToBeAdded.Add(new object[] {
                                                     whichChunkSafe, incomeInDollars_5s, hhId, personId, (int)personType, persTourId, (int)tourPurpose,
-                                                    stopSequence++, whichHalfTourOneBased, (int)stopPurpose, anchorStopDestZone, detourDistance, 0,
+                                                    stopSequence++, whichHalfTourOneBased, (int)stopPurpose, anchorStopDestZone, 0, detourDistance,
                                                     (int)tourMode, logOfLocVal, logOfSizeFnVal });
                                                 // The summary records the detour distance from the
                                                 // stop-purpose column, which holds the same log
@@ -1052,13 +1052,11 @@ namespace ModelComponent
         /// </summary>
         /// <param name="locationValues"></param>
         /// <param name="isHT1"></param>
-        /// <param name="tour"></param>
+        /// <param name="tourPurpose"></param>
         /// <param name="stop"></param>
-        private void SetZoneSpecificLocationValues(double[,] locationValues, bool isHT1, IList tour, IList stop,
+        private void SetZoneSpecificLocationValues(double[,] locationValues, bool isHT1, OutingPurposes tourPurpose, IList stop,
             TourMode tourMode, int baseAKaOriginZoneZeroBased, int anchorAKaIntrazonalZoneZeroBased, int tourDestinationZone)
         {
-            OutingPurposes tourPurpose = (OutingPurposes)tour.GetInt(col_tours_tourPurp);
-
             OutingPurposes stopPurpose = (OutingPurposes)stop.GetInt(col_stops_purpose);
 
             bool isMandatory = tourPurpose.IsMandatoryPurpose();
@@ -1112,7 +1110,6 @@ namespace ModelComponent
             bool transitIsNO_accessibleOnBothLegs = true;
             if (isHT1)
             {
-                // Both half tours read the first-half origin accesses, index 0.
                 if ((originZoneZeroBased != loopZoneZeroBased && transitAccessesFromOriginZone[0][loopZoneZeroBased] == 0)
                     || (loopZoneZeroBased != anchorZoneZeroBased && transitWalkAccessesFromAnchorZone[loopZoneZeroBased] == 0))
                 {
@@ -1121,7 +1118,7 @@ namespace ModelComponent
             }
             else
             {
-                if ((originZoneZeroBased != loopZoneZeroBased && transitAccessesFromOriginZone[0][loopZoneZeroBased] == 0)
+                if ((originZoneZeroBased != loopZoneZeroBased && transitAccessesFromOriginZone[1][loopZoneZeroBased] == 0)
                     || (loopZoneZeroBased != anchorZoneZeroBased && transitWalkAccessesFromAnchorZone[loopZoneZeroBased] == 0))
                 {
                     transitIsNO_accessibleOnBothLegs = false;
@@ -1327,15 +1324,15 @@ namespace ModelComponent
 
 
         /// <summary>
-        /// The distance column is inserted before the last input column and the others are
-        /// appended. This order must match the records built in Run. The column list of the input
-        /// reference is modified in place.
+        /// The input columns up to and including time (hhzon ... destZone, time, in the order
+        /// StopGeneration writes them), then distance, tourMode, locUtil and sizeFun. This order
+        /// must match the records built in Run.
         /// </summary>
         private List<ModelFramework.DbfDataReference.ColumnDefinition> GetOutputColumnSet(DbfDataReference stopsInput, DbfDataReference output)
         {
-            List<ModelFramework.DbfDataReference.ColumnDefinition> stopTourChoiceOutputColumns = stopsInput.ColumnSpecs;
+            List<ModelFramework.DbfDataReference.ColumnDefinition> stopTourChoiceOutputColumns = stopsInput.ColumnSpecs.GetRange(0, stopsInput.GetDataOffset("time") + 1);
 
-            stopTourChoiceOutputColumns.Insert(stopTourChoiceOutputColumns.Count - 1,
+            stopTourChoiceOutputColumns.Insert(stopTourChoiceOutputColumns.Count,
                                                         new ModelFramework.DbfDataReference.ColumnDefinition("distance",
                                                                     ModelFramework.DbfDataReference.ColumnDefinition.DbfDataType.Float, 7, 2));
 

@@ -239,10 +239,10 @@ namespace ModelComponent
                         List<IList> dayStopsChunk = stopsChunker.GetMatchingChunk(zone.Value);
                         List<IList> daySchoolStopsChunk = schoolStopsChunker.GetMatchingChunk(zone.Value);
 
-                        // Work-purpose tours of the whole zone are kept so that work tours
-                        // escorting a child can look up the escorted child's tour, which may
-                        // belong to another person in the household.
-                        List<IList> allDayWorkTours = dayNonWorkTourChunk.FindAll(x => x.GetInt(tourPurpIdx) == (int)LANTEBEXModelPurpose.WorkPurpose);
+                        // School tours of the whole zone are kept so that work and university
+                        // tours escorting a child can look up the escorted child's school tour,
+                        // which belongs to another person in the household.
+                        List<IList> allDayWorkTours = dayNonWorkTourChunk.FindAll(x => x.GetInt(tourPurpIdx) == (int)OutingPurposes.School);
 
                         ////// Organize and Sort Data 
 
@@ -999,7 +999,9 @@ namespace ModelComponent
         /// <returns></returns>
         private IList OutputStopWithTime(IList stop, int chosenPeriod, int tourPeriodDiff)
         {
-            object[] outputStop = new object[OutputStops.DataNames.Count];
+            // The stop row (StopDestination's output) may have more columns than the output stops;
+            // the ones past the output's columns are not written.
+            object[] outputStop = new object[Math.Max(OutputStops.DataNames.Count, stop.Count)];
             stop.CopyTo(outputStop, 0);
             outputStop[stopTimeIdx] = PeriodToTime(chosenPeriod);
             outputStop[stopRelativeDiffIdx] = tourPeriodDiff;
