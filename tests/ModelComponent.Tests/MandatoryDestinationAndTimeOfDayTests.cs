@@ -210,22 +210,25 @@ def hb(subs, persons='InputPersons', ntEnd=5.5, ids=['personId', 'persTourId']):
             string dir = Setup("wb()", "tod('TourTimeOfDayWorkBased', {'wb': 'wb.py'}, ['personId', 'persTourId', 'parArrive', 'parDepart', 'arrival', 'departure', 'duration'])");
             Dbf(dir, "tours", new[] { "personId", "persTourId", "tourPurp", "hhId", "homeZoneId", "origZoneId", "hhinc5s", "destZoneId", "parTourId" },
                 new double[] { 1011, 11, 520, 101, 1, 2, 2, 2, 1 }, new double[] { 1011, 12, 528, 101, 1, 2, 2, 3, 1 },
-                new double[] { 2011, 11, 514, 201, 2, 3, 4, 4, 2 });
+                new double[] { 2011, 11, 514, 201, 2, 3, 4, 4, 2 },
+                new double[] { 3011, 11, 520, 301, 2, 2, 2, 2, 1 }, new double[] { 3011, 12, 528, 301, 2, 2, 2, 3, 1 });
             var parentColumns = new[] { "personId", "hhId", "persTourId", "homeZoneId", "tourPurp", "arrival:F", "departure:F" };
             // The parent of 2011's subtour is its second tour.
-            Dbf(dir, "parentFirst", parentColumns, new double[] { 1011, 101, 1, 1, Work, 6.0, 16.5 }, new double[] { 2011, 201, 1, 2, University, 8.0, 11.5 });
+            // 3011's work tour leaves room for one subtour only; the second, with no time, is not written.
+            Dbf(dir, "parentFirst", parentColumns, new double[] { 1011, 101, 1, 1, Work, 6.0, 16.5 }, new double[] { 2011, 201, 1, 2, University, 8.0, 11.5 },
+                new double[] { 3011, 301, 1, 2, Work, 8.0, 8.0 });
             Dbf(dir, "parentSecond", parentColumns, new double[] { 2011, 201, 2, 2, Work, 12.0, 18.0 });
             Dbf(dir, "personBase", new[] { "personId", "hhId", "hhzon", "hhinc5s", "ptypeDAP", "gender", "age" },
-                new double[] { 1011, 101, 1, 2, 7, 1, 6 }, new double[] { 2011, 201, 2, 4, 6, 2, 7 });
-            Dbf(dir, "hhBase", new[] { "hhId", "hhinc5s", "hhzon" }, new double[] { 101, 2, 1 }, new double[] { 201, 4, 2 });
-            Dbf(dir, "hhModeled", new[] { "hhId", "homeZoneId", "nC_SAH" }, new double[] { 101, 1, 0 }, new double[] { 201, 2, 0 });
+                new double[] { 1011, 101, 1, 2, 7, 1, 6 }, new double[] { 2011, 201, 2, 4, 6, 2, 7 }, new double[] { 3011, 301, 2, 2, 7, 1, 6 });
+            Dbf(dir, "hhBase", new[] { "hhId", "hhinc5s", "hhzon" }, new double[] { 101, 2, 1 }, new double[] { 201, 4, 2 }, new double[] { 301, 2, 2 });
+            Dbf(dir, "hhModeled", new[] { "hhId", "homeZoneId", "nC_SAH" }, new double[] { 101, 1, 0 }, new double[] { 201, 2, 0 }, new double[] { 301, 2, 0 });
 
             var component = Build(dir, "tod");
             Assert.IsType<TourTimeOfDayWorkBased>(component);
             Assert.Equal(0, component.Run());
 
             var tours = Read(dir, "todOut");
-            Assert.Equal(new[] { (6.0, 16.5), (6.0, 16.5), (12.0, 18.0) }, tours.Select(r => (Value(r, 2), Value(r, 3))));
+            Assert.Equal(new[] { (6.0, 16.5), (6.0, 16.5), (12.0, 18.0), (8.0, 8.0) }, tours.Select(r => (Value(r, 2), Value(r, 3))));
             Assert.All(tours, r => Assert.True(Value(r, 2) <= Value(r, 4) && Value(r, 4) <= Value(r, 5) && Value(r, 5) <= Value(r, 3)));
             Assert.True(Value(tours[1], 4) >= Value(tours[0], 5) || Value(tours[1], 5) <= Value(tours[0], 4));
         }
