@@ -687,6 +687,16 @@ namespace ModelComponent
 
                                     }
 
+                                    // An escort stop later than every chosen stop is written after
+                                    // the last one, and the closing trip then departs from it.
+                                    if (!escorted && hh2Stop != null)
+                                    {
+                                        OutputTrip(hh2Orig, hh2PrevDepTime, 0, (int)mode, firstTripIdHt2, hh2Stop, GetDistance(hh2Orig, hh2Stop.GetInt(stopDestZoneIdx)));
+                                        hh2PrevDepTime = hh2Stop.GetDouble(stopTimeIdx);
+                                        firstTripIdHt2++;
+                                        nextTourObj = hh2Stop;
+                                    }
+
                                     // The closing trip returns to the tour origin and departs from
                                     // the last stop at that stop's time.
                                     OutputLastTripForHalfTour(tourOrigin, hh2PrevDepTime, hh2EscPersType, (int)mode, firstTripIdHt2, nextTourObj);

@@ -285,6 +285,53 @@ public class StopTests
         Assert.Equal(new double[] { 2, 1, 15.0 }, legs(13, 1, 2).SelectMany(r => new[] { trips[r, "origZone"], trips[r, "destZone"], trips[r, "origTime"] }));
     }
 
+    /// <summary>
+    /// Person 11: work 8-15 in zone 3 with a shopping stop in zone 3 on the way home, fetching
+    /// child 13 at school (zone 2) at 16.0; the next tour arrives at 16.0, so the stop comes first.
+    /// </summary>
+    [Fact]
+    public void StopTimeOfDayWritesALaterPickUpAfterTheLastReturnStop()
+    {
+        string dir = Setup();
+        Func<string, string> f = name => Path.Combine(dir, name + ".dbf");
+        JobTestSupport.WriteDbf(f("tours"), TourColumns,
+            new object[] { 11, 1, 1, Work, 8.0, 15.0, 1, 3, 0, 0, 0, 13, 1, 0, 1 },
+            new object[] { 11, 1, 2, Work, 16.0, 21.0, 1, 2, 1, 0, 0, 0, 0, 0, 0 },
+            new object[] { 13, 1, 1, School, 7.5, 16.0, 1, 2, 0, 0, 0, 11, 1, 0, 0 });
+        WriteWorkBasedTours(f("wbtours"), false);
+        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 11, 2, 1, 1 }, new object[] { 13, 1, 1, 3 });
+        JobTestSupport.WriteDbf(f("wbmodes"), ModeColumns, new object[] { 11, 91, 1, 6 }, new object[] { 21, 91, 2, 1 });
+        string[] stopColumns = { "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose", "stopId", "halfTour", "purpose",
+            "destZone", "time:F", "distance:F" };
+        JobTestSupport.WriteDbf(f("destinations"), stopColumns, new object[] { 1, 2, 1, 11, 7, 1, Work, 1, 2, Shop, 3, 0.0, 0.5 });
+        JobTestSupport.WriteDbf(f("escortstops"), stopColumns, new object[] { 1, 2, 1, 11, 7, 1, Work, 1, 2, SchoolEscort, 2, 16.0, 2.5 });
+        var config = new
+        {
+            instantiationType = "MultiModelComponent",
+            modelComponentName = "StopTimeOfDay",
+            randomSeed = 9,
+            subModels = new Dictionary<string, string> { { "HalfTour1", TimeOfDaySubmodel(dir, "ht1") }, { "HalfTour2", TimeOfDaySubmodel(dir, "ht2") } },
+            dataReferences = new[]
+            {
+                JobTestSupport.DbfReference("Persons", f("persons")), JobTestSupport.DbfReference("Stops", f("destinations")),
+                JobTestSupport.DbfReference("SchoolEscortStops", f("escortstops")), JobTestSupport.DbfReference("InputTours", f("tours")),
+                JobTestSupport.DbfReference("InputTourModes", f("modes")), JobTestSupport.DbfReference("InputWorkBasedTours", f("wbtours")),
+                JobTestSupport.DbfReference("InputWorkTourModes", f("wbmodes")),
+                JobTestSupport.DbfReference("OutputStops", f("timed"), stopColumns.Append("trToDDiff").ToArray()),
+                JobTestSupport.DbfReference("OutputTrips", f("trips")),
+            },
+            matrixReferences = new[] { new { name = "NonMotorized", file = Path.Combine(dir, "nonmotorized.csv") } },
+        };
+
+        Assert.Equal(0, JobTestSupport.Build(dir, "stoptod", config).Run());
+
+        var trips = Table.Read(f("trips"));
+        var back = trips.Rows.Where(r => trips[r, "personId"] == 11 && trips[r, "tourId"] == 1 && trips[r, "halfTour"] == 2).ToList();
+        Assert.Equal(new double[] { 3, 3, 3, 2, 2, 1 }, back.SelectMany(r => new[] { trips[r, "origZone"], trips[r, "destZone"] }));
+        Assert.Equal(new double[] { Shop, SchoolEscort, 0x800 }, back.Select(r => trips[r, "purpose"]));
+        Assert.Equal(new double[] { 16.0, 16.0 }, back.Skip(1).Select(r => trips[r, "destTime"]));
+    }
+
     /// <summary>Runs StopDestination on the stops described at StopDestinationChoosesAZoneForEveryStop.</summary>
     private static int RunStopDestination(string dir, double[] locationCoefficients, int sizeColumn)
     {
