@@ -15,7 +15,7 @@ using Xunit;
 /// </summary>
 public class StopTests
 {
-    private const int Shop = 0x10, PersonalBusiness = 0x20, Meal = 0x8, Escort = 0x80, SchoolEscort = 0x81;
+    private const int Shop = 0x10, PersonalBusiness = 0x20, Meal = 0x8, Escort = 0x80, SchoolEscort = 0x81, TourReturn = 0x800;
     private const int Work = 2, School = 1, WorkBasedMeal = 0x208, IndNonMndShop = 0x410, IndNonMndEscort = 0x480;
     /// <summary>Size columns of zones.dbf: retail employment, and 1 in zone 2 only.</summary>
     private const int RetailEmployment = 8, OnlyZone2 = 9;
@@ -221,27 +221,7 @@ public class StopTests
             new object[] { 1, 2, 1, 11, 7, 91, WorkBasedMeal, 1, 1, 8, 3, 0.0, 0.5, 6, 0.0, 0.0 },
             new object[] { 1, 2, 1, 11, 7, 91, WorkBasedMeal, 1, 2, 16, 2, 0.0, 1.0, 6, 0.0, 0.0 });
         JobTestSupport.WriteDbf(f("escortstops"), stopColumns.Take(13).ToArray(), new object[] { 1, 2, 1, 11, 7, 1, 2, 1, 1, SchoolEscort, 2, 7.5, 2.5 });
-        var config = new
-        {
-            instantiationType = "MultiModelComponent",
-            modelComponentName = "StopTimeOfDay",
-            randomSeed = 9,
-            subModels = new Dictionary<string, string> { { "HalfTour1", TimeOfDaySubmodel(dir, "ht1") }, { "HalfTour2", TimeOfDaySubmodel(dir, "ht2") } },
-            dataReferences = new[]
-            {
-                JobTestSupport.DbfReference("Persons", f("persons")), JobTestSupport.DbfReference("Stops", f("destinations")),
-                JobTestSupport.DbfReference("SchoolEscortStops", f("escortstops")), JobTestSupport.DbfReference("InputTours", f("tours")),
-                JobTestSupport.DbfReference("InputTourModes", f("modes")), JobTestSupport.DbfReference("InputWorkBasedTours", f("wbtours")),
-                JobTestSupport.DbfReference("InputWorkTourModes", f("wbmodes")),
-                JobTestSupport.DbfReference("OutputStops", f("timed"), "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose",
-                    "stopId", "halfTour", "purpose", "destZone", "time:F", "distance:F", "trToDDiff"),
-                JobTestSupport.DbfReference("OutputTrips", f("trips"), "hhzon", "hhid", "personId", "personType", "escPrsType", "tourId", "tourPurp",
-                    "tourMode", "stopId", "halfTour", "purpose", "origZone", "destZone", "distance:F", "origTime:F", "destTime:F", "duration:F"),
-            },
-            matrixReferences = new[] { new { name = "NonMotorized", file = Path.Combine(dir, "nonmotorized.csv") } },
-        };
-
-        Assert.Equal(0, JobTestSupport.Build(dir, "stoptod", config).Run());
+        Assert.Equal(0, RunStopTimeOfDay(dir));
 
         var timed = Table.Read(f("timed"));
         Assert.Equal(new[] { "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose", "stopId", "halfTour", "purpose",
@@ -305,6 +285,19 @@ public class StopTests
             "destZone", "time:F", "distance:F" };
         JobTestSupport.WriteDbf(f("destinations"), stopColumns, new object[] { 1, 2, 1, 11, 7, 1, Work, 1, 2, Shop, 3, 0.0, 0.5 });
         JobTestSupport.WriteDbf(f("escortstops"), stopColumns, new object[] { 1, 2, 1, 11, 7, 1, Work, 1, 2, SchoolEscort, 2, 16.0, 2.5 });
+        Assert.Equal(0, RunStopTimeOfDay(dir));
+
+        var trips = Table.Read(f("trips"));
+        var back = trips.Rows.Where(r => trips[r, "personId"] == 11 && trips[r, "tourId"] == 1 && trips[r, "halfTour"] == 2).ToList();
+        Assert.Equal(new double[] { 3, 3, 3, 2, 2, 1 }, back.SelectMany(r => new[] { trips[r, "origZone"], trips[r, "destZone"] }));
+        Assert.Equal(new double[] { Shop, SchoolEscort, TourReturn }, back.Select(r => trips[r, "purpose"]));
+        Assert.Equal(new double[] { 16.0, 16.0 }, back.Skip(1).Select(r => trips[r, "destTime"]));
+    }
+
+    /// <summary>Runs StopTimeOfDay on the tours, modes, stops and escort stops written to dir; trips go to trips.dbf.</summary>
+    private static int RunStopTimeOfDay(string dir)
+    {
+        Func<string, string> f = name => Path.Combine(dir, name + ".dbf");
         var config = new
         {
             instantiationType = "MultiModelComponent",
@@ -317,19 +310,14 @@ public class StopTests
                 JobTestSupport.DbfReference("SchoolEscortStops", f("escortstops")), JobTestSupport.DbfReference("InputTours", f("tours")),
                 JobTestSupport.DbfReference("InputTourModes", f("modes")), JobTestSupport.DbfReference("InputWorkBasedTours", f("wbtours")),
                 JobTestSupport.DbfReference("InputWorkTourModes", f("wbmodes")),
-                JobTestSupport.DbfReference("OutputStops", f("timed"), stopColumns.Append("trToDDiff").ToArray()),
+                JobTestSupport.DbfReference("OutputStops", f("timed"), "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose",
+                    "stopId", "halfTour", "purpose", "destZone", "time:F", "distance:F", "trToDDiff"),
                 JobTestSupport.DbfReference("OutputTrips", f("trips")),
             },
             matrixReferences = new[] { new { name = "NonMotorized", file = Path.Combine(dir, "nonmotorized.csv") } },
         };
 
-        Assert.Equal(0, JobTestSupport.Build(dir, "stoptod", config).Run());
-
-        var trips = Table.Read(f("trips"));
-        var back = trips.Rows.Where(r => trips[r, "personId"] == 11 && trips[r, "tourId"] == 1 && trips[r, "halfTour"] == 2).ToList();
-        Assert.Equal(new double[] { 3, 3, 3, 2, 2, 1 }, back.SelectMany(r => new[] { trips[r, "origZone"], trips[r, "destZone"] }));
-        Assert.Equal(new double[] { Shop, SchoolEscort, 0x800 }, back.Select(r => trips[r, "purpose"]));
-        Assert.Equal(new double[] { 16.0, 16.0 }, back.Skip(1).Select(r => trips[r, "destTime"]));
+        return JobTestSupport.Build(dir, "stoptod", config).Run();
     }
 
     /// <summary>Runs StopDestination on the stops described at StopDestinationChoosesAZoneForEveryStop.</summary>
