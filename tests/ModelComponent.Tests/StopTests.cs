@@ -210,9 +210,6 @@ public class StopTests
             new object[] { 11, 1, 1, Work, 8.0, 17.0, 1, 3, 0, 13, 1, 0, 0, 1, 0 },
             new object[] { 11, 1, 2, Work, 19.0, 21.0, 1, 2, 1, 0, 0, 0, 0, 0, 0 },
             new object[] { 13, 1, 1, School, 7.5, 15.0, 1, 2, 0, 11, 1, 0, 0, 0, 0 });
-        WriteWorkBasedTours(f("wbtours"), false);
-        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 11, 2, 1, 1 }, new object[] { 13, 1, 1, 3 });
-        JobTestSupport.WriteDbf(f("wbmodes"), ModeColumns, new object[] { 11, 91, 1, 6 }, new object[] { 21, 91, 2, 1 });
         string[] stopColumns = { "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose", "stopId", "halfTour", "purpose",
             "destZone", "time:F", "distance:F", "tourMode", "locUtil:F", "sizeFun:F" };
         JobTestSupport.WriteDbf(f("destinations"), stopColumns,
@@ -278,9 +275,6 @@ public class StopTests
             new object[] { 11, 1, 1, Work, 8.0, 15.0, 1, 3, 0, 0, 0, 13, 1, 0, 1 },
             new object[] { 11, 1, 2, Work, 16.0, 21.0, 1, 2, 1, 0, 0, 0, 0, 0, 0 },
             new object[] { 13, 1, 1, School, 7.5, 16.0, 1, 2, 0, 0, 0, 11, 1, 0, 0 });
-        WriteWorkBasedTours(f("wbtours"), false);
-        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 11, 2, 1, 1 }, new object[] { 13, 1, 1, 3 });
-        JobTestSupport.WriteDbf(f("wbmodes"), ModeColumns, new object[] { 11, 91, 1, 6 }, new object[] { 21, 91, 2, 1 });
         string[] stopColumns = { "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose", "stopId", "halfTour", "purpose",
             "destZone", "time:F", "distance:F" };
         JobTestSupport.WriteDbf(f("destinations"), stopColumns, new object[] { 1, 2, 1, 11, 7, 1, Work, 1, 2, Shop, 3, 0.0, 0.5 });
@@ -294,10 +288,16 @@ public class StopTests
         Assert.Equal(new double[] { 16.0, 16.0 }, back.Skip(1).Select(r => trips[r, "destTime"]));
     }
 
-    /// <summary>Runs StopTimeOfDay on the tours, modes, stops and escort stops written to dir; trips go to trips.dbf.</summary>
+    /// <summary>
+    /// Runs StopTimeOfDay on the tours, stops and escort stops written to dir, with the work-based
+    /// subtours and the modes of person 11's two work tours and child 13's school tour; trips go to trips.dbf.
+    /// </summary>
     private static int RunStopTimeOfDay(string dir)
     {
         Func<string, string> f = name => Path.Combine(dir, name + ".dbf");
+        WriteWorkBasedTours(f("wbtours"), false);
+        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 11, 2, 1, 1 }, new object[] { 13, 1, 1, 3 });
+        JobTestSupport.WriteDbf(f("wbmodes"), ModeColumns, new object[] { 11, 91, 1, 6 }, new object[] { 21, 91, 2, 1 });
         var config = new
         {
             instantiationType = "MultiModelComponent",
