@@ -129,6 +129,10 @@ namespace ModelComponent
                     result.Add(tempMember);
                     continue;
                 }
+                else if (currZone < desiredZoneId)
+                {
+                    continue;
+                }
                 else
                 {
                     firstRepNextZone = tempMember;
