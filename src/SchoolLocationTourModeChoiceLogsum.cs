@@ -399,6 +399,7 @@ namespace ModelComponent
             switch (name)
             {
                 case "RT Cost":
+                case "RT Cost(I5)":
                     result = DeriveRTCost(
                         tourMode,
                         location,
