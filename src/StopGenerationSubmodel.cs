@@ -37,6 +37,7 @@ namespace ModelComponent
         List<int> unavailableAlternativesA;
         List<int> unavailableAlternativesB;
         bool useAlternativesB;
+        HashSet<SegmentDefinition> zeroedSegments = new HashSet<SegmentDefinition>();
 
         public int MaxStops { get; protected set; }
         public int AvailablePeriods
@@ -221,6 +222,7 @@ namespace ModelComponent
                     {
                         throw new ArgumentOutOfRangeException(string.Format("UpdateSegmentations: {0} is not a valid segmentation value for the segment named {1}", val, segDef.Name));
                     }
+                    this.zeroedSegments.Add(segDef);
                     for (int altIdx = 0; altIdx < alternatives.Count; altIdx++)
                     {
                         if (segDef.HasDurableCoefficients)
@@ -251,8 +253,8 @@ namespace ModelComponent
                 else
                 {
                     // Alternatives are updated only when the segment's current coefficients
-                    // actually changed for this value.
-                    if (segDef.UpdateCurrentCoefficients(val))
+                    // actually changed for this value, or were zeroed by an earlier value.
+                    if (segDef.UpdateCurrentCoefficients(val) | this.zeroedSegments.Remove(segDef))
                     {
                         for (int j = 0; j < alternatives.Count; j++)
                         {
