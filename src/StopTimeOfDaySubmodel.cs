@@ -141,7 +141,7 @@ namespace ModelComponent
                             // TourCoeffs to fill the tour block, and later flags are skipped. If
                             // no flag is set, the block stays zero from the reset above, so tour
                             // terms add nothing to the utility.
-                            for (int j = 0; j < tourValues.Length; j++) { transientCoeffVector[shiftValues.Length + j] = TourCoeffs[i][j]; }
+                            for (int j = 0; j < tourValues.Length; j++) { transientCoeffVector[shiftValues.Length + j] = TourCoeffs[map.DestinationIndex + i][j]; }
                             break;
                         }
                     }
