@@ -336,8 +336,6 @@ namespace ModelComponent {
                 IAlternative[] newAlts                                      = this.CopyAlternativesForThreadingAndCalcDurablePart(tmpAlts, threadTransientValues, locationIndependentAltEligibilities);
                 NestAlternative[] tmpNest                                   = ConstructNestStructureFromNestNodes(NestNodes, newAlts);
                 for (var i = iBeg; i < iEnd; ++i) {
-                    // This sets the shared field to this worker's alternatives before each logsum.
-                    this.alternatives                                       = newAlts;
                     result[i - startLocation]                               = ComputeLogsum(i, startLocation, CurrentZone, arrAMPeak, depPmPeak, hasTransponder, hasTransitPass, newAlts, tmpNest);
                     // Location-related constraints only ever AND into IsEligible. Without this
                     // reset, a mode ruled out at one destination would stay ruled out for every
@@ -385,18 +383,19 @@ namespace ModelComponent {
                                                                             IDataReference DerivedValues, 
                                                                             double[,,,][] altSpecificDerivedValues) {
             int rowsWanted                                                  = endLocation - startLocation + 1;
-            // A non-null array from an earlier call is reused as is, so its dimensions are
-            // whatever the first call allocated. Only the inner per-variable arrays are allocated,
-            // and only on that first call. Every later call overwrites values in place.
-            double[,,,][] retVal                                            = altSpecificDerivedValues == null ? new double[N_COMBINATIONS_ARRAMPEAK_DEPPMPEAK, N_COMBINATIONS_PASS_INFORMATION, N_TOUR_MODES, rowsWanted][] : altSpecificDerivedValues;
+            // A non-null array from an earlier call is reused when its dimensions fit the
+            // requested range, and its values are overwritten in place. Otherwise a new array and
+            // its inner per-variable arrays are allocated.
+            bool allocate                                                   = altSpecificDerivedValues == null || altSpecificDerivedValues.GetLength(0) != N_COMBINATIONS_ARRAMPEAK_DEPPMPEAK || altSpecificDerivedValues.GetLength(3) != rowsWanted;
+            double[,,,][] retVal                                            = allocate ? new double[N_COMBINATIONS_ARRAMPEAK_DEPPMPEAK, N_COMBINATIONS_PASS_INFORMATION, N_TOUR_MODES, rowsWanted][] : altSpecificDerivedValues;
 
             for (int curLocOneBased = startLocation; curLocOneBased <= endLocation; curLocOneBased++) {
-                int curLocZeroBased                                         = curLocOneBased - 1;
+                int curLocZeroBased                                         = curLocOneBased - startLocation;
                 foreach (IAlternative altInfo in alternatives) {
                     int tourMode                                            = (int) altInfo.IntrinsicValue - 1;
                     int varIdx                                              = 0;
                     int varCount                                            = DerivedValues.DataNames.Count;
-                    if (altSpecificDerivedValues == null) {
+                    if (allocate) {
                         retVal[(int)ArrAmPeakDepPmPeak.ArrAM_DepPM, (int)PassInformation.NoTransponderNoTransitPass, tourMode, curLocZeroBased] = new double[varCount];
                         retVal[(int)ArrAmPeakDepPmPeak.ArrAM_DepNotPM, (int)PassInformation.NoTransponderNoTransitPass, tourMode, curLocZeroBased] = new double[varCount];
                         retVal[(int)ArrAmPeakDepPmPeak.ArrNotAM_DepPM, (int)PassInformation.NoTransponderNoTransitPass, tourMode, curLocZeroBased] = new double[varCount];
@@ -446,10 +445,10 @@ namespace ModelComponent {
         private double[,,,][] PrecalculateAlternativeSpecificDerivedValuesForSingleArrDepPair(int originZone, int startLocation, int endLocation, IAlternative[] alternatives, IDataReference DerivedValues, TimeSlot arrSlot, TimeSlot depSlot, bool hasTransponder, bool hasTransitPass, double[,,,][] altSpecificDerivedValues) {
             int rowsWanted                                                  = endLocation - startLocation + 1;
             int rowsUsed                                                    = 1;
-            double[,,,][] retVal                                            = altSpecificDerivedValues == null ? new double[rowsUsed, N_COMBINATIONS_PASS_INFORMATION, N_TOUR_MODES, rowsWanted][] : altSpecificDerivedValues;
+            double[,,,][] retVal                                            = altSpecificDerivedValues == null || altSpecificDerivedValues.GetLength(3) != rowsWanted ? new double[rowsUsed, N_COMBINATIONS_PASS_INFORMATION, N_TOUR_MODES, rowsWanted][] : altSpecificDerivedValues;
 
             for (int curLocOneBased = startLocation; curLocOneBased <= endLocation; curLocOneBased++) {
-                int curLocZeroBased                                         = curLocOneBased - 1;
+                int curLocZeroBased                                         = curLocOneBased - startLocation;
                 foreach (IAlternative altInfo in alternatives) {
                     int tourMode                                            = (int)altInfo.IntrinsicValue - 1;
                     int varIdx                                              = 0;
@@ -802,9 +801,7 @@ namespace ModelComponent {
         }
 
         private IAlternative[] PrepareAlternativeClasses(IList<object> alternativeIntrinsicValues, IList<String> alternativeNames, double[] altSpecificConsts, double[] durableValues, double[] transientValues, double[][] durableCoeffs, double[][] transientCoeffs, RecalculationFlag durablesRecalcFlag) {
-            // This assigns this.alternatives as a side effect, so building the temporary
-            // alternatives in ComputeLogsums also replaces the instance's set.
-            this.alternatives                                               = new IAlternative[alternativeIntrinsicValues.Count];
+            IAlternative[] alternatives                                     = new IAlternative[alternativeIntrinsicValues.Count];
             for (int i = 0; i < alternativeIntrinsicValues.Count; i++) {
                 double altSpecificConst                                     = 0.0;
                 // A missing or empty constants array gives every alternative an ASC of 0.
@@ -812,9 +809,9 @@ namespace ModelComponent {
                 if (altSpecificConsts != null && altSpecificConsts.Length > 0) {
                     altSpecificConst                                        = altSpecificConsts[i];
                 }
-                this.alternatives[i]                                        = new Alternative(Convert.ToInt32(alternativeIntrinsicValues[i]), altSpecificConst, durableValues, transientValues, durableCoeffs[i], transientCoeffs[i], durablesRecalcFlag);
+                alternatives[i]                                             = new Alternative(Convert.ToInt32(alternativeIntrinsicValues[i]), altSpecificConst, durableValues, transientValues, durableCoeffs[i], transientCoeffs[i], durablesRecalcFlag);
             }
-            return this.alternatives;
+            return alternatives;
         }
 
         protected double DeriveGenTime(TourMode tourMode, int location, int originZone, TimeSlot arrivalSlot, TimeSlot departureSlot, bool hasTransponder, bool hasTransitPass) {
