@@ -36,6 +36,11 @@ namespace ModelComponent
         /// the general tavel time (general cost).
         /// </summary>
         protected double[,] genTimePrecomputes;
+
+        /// <summary>
+        /// The submodel whose zone pair was last written into the shared precompute buffers.
+        /// </summary>
+        private TourTimeOfDaySubmodel lastPrecomputedSubmodel;
         /// <summary>
         /// Holds only the matrices flagged IsHighwayTimeSpanMatrix; the second index of
         /// genTimePrecomputes follows this order.
@@ -286,8 +291,9 @@ namespace ModelComponent
         }
 
         /// <summary>
-        /// Recomputes only when the submodel's origin or destination zone has changed since its
-        /// last precompute; the ref arguments are always updated.
+        /// Recomputes when the submodel's origin or destination zone has changed since its last
+        /// precompute, or when the shared buffers were last filled for another submodel; the ref
+        /// arguments are always updated.
         /// </summary>
         protected void SetPrecomputesInSubmodel(TourTimeOfDaySubmodel modelToRun, ref int currentOriginZone, ref int currentDestZone)
         {
@@ -296,11 +302,13 @@ namespace ModelComponent
             int destinationZone;
             modelToRun.GetOriginAndDestinationZones(out originZone, out destinationZone);
 
-            if (originZone != modelToRun.OriginZoneUsedInPrecomputes || destinationZone != modelToRun.DestinationZoneUsedInPrecomputes)
+            if (originZone != modelToRun.OriginZoneUsedInPrecomputes || destinationZone != modelToRun.DestinationZoneUsedInPrecomputes
+                || !ReferenceEquals(modelToRun, lastPrecomputedSubmodel))
             {
+                lastPrecomputedSubmodel = modelToRun;
                 double amDelayFactor, pmDelayFactor, outOfVehicle;
                 // The buffers are shared, so a recompute for one submodel also overwrites the
-                // values any other submodel is holding.
+                // values any other submodel is holding; that submodel recomputes on its next tour.
                 PrecomputeGenTime(originZone, destinationZone, genTimePrecomputes, out outOfVehicle);
                 ComputeDelayFactors(originZone, destinationZone, out amDelayFactor, out pmDelayFactor);
                 
