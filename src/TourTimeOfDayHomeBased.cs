@@ -86,10 +86,8 @@ namespace ModelComponent
                     col_person_personId = DataReferences["InputPersons"].GetDataOffset("personId");
                     col_person_homeZoneId = DataReferences["InputPersons"].GetDataOffset("hhzon");
                     // Without the aggregate file, the three slot columns are placed straight after
-                    // hhzon. For example, hhzon at offset 5 gives arrival 6, departure 7 and used
-                    // 8, which matches AddScheduleColumnsToPersonData only when hhzon is the last
-                    // input column.
-                    int i = col_person_homeZoneId + 1;
+                    // the last input column, which matches AddScheduleColumnsToPersonData.
+                    int i = DataReferences["InputPersons"].DataNames.Count;
                     col_person_slotsArriv = i++;
                     col_person_slotsDeprt = i++;
                     col_person_slotsUsed = i++;
@@ -361,7 +359,16 @@ namespace ModelComponent
             object[] tourData = new object[OutputPersonDaySchedules.DataNames.Count];
             foreach (var person in personSchedulesForHomeZone)
             {
-                person.CopyTo(tourData, 0);
+                if (person.Count == tourData.Length)
+                    person.CopyTo(tourData, 0);
+                else
+                {
+                    tourData[OutputPersonDaySchedules.GetDataOffset("personId")] = person[col_person_personId];
+                    tourData[OutputPersonDaySchedules.GetDataOffset("homeZoneId")] = person[col_person_homeZoneId];
+                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsArriv")] = person[col_person_slotsArriv];
+                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsDeprt")] = person[col_person_slotsDeprt];
+                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsUsed")] = person[col_person_slotsUsed];
+                }
                 OutputPersonDaySchedules.WriteRecord(tourData);
             }
         }
