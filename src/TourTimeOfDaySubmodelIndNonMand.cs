@@ -309,9 +309,9 @@ namespace ModelComponent
             // Free slots are counted in half-hour units and halved, so 20 free slots give 10
             // hours; despite the name, the value is in hours, not minutes.
             double tourFlexibilityComponent_MinutesAvailableDuringDay = newSlotsWithThisTour.GetAllFreeSlots() / 2d;
-            // Slots are half-hours, so arrival 10 and departure 14 give 2.0, which sets only the
-            // one-hour duration flags; durations over two hours set none of them.
-            double tourDurationHslots = ( departure - arrival) / 2d;
+            // Slots are half-hours, so arrival 10 and departure 14 give 4.0, which sets only the
+            // two-hour duration flags; durations over two hours set none of them.
+            double tourDurationHslots = departure - arrival;
             bool tourDur30 = tourDurationHslots == 1;
             bool tourDur1h = tourDurationHslots == 2;
             bool tourDur90 = tourDurationHslots == 3;
