@@ -36,7 +36,7 @@ namespace ModelComponent
             ExpectedDataNames.Add("DerivedDurableValues", new string[] { 
                 "wkGtCars", "Adults > Cars, Workers <= Cars, Cars > 0", 
                 "hhsize2", "hhsizeGt2", "isPtw", "isFtw", "isSen", "ageLt30", "male", "total employment density origin",
-                "ageGt35" });
+                "ageGt35", "arrAMPeak", "retPMPeak" });
             ExpectedDataNames.Add("Zones", new string[] { 
                 "zoneId", "mix_dens", "ret_emp", "population", "tot_emp", "term_time", "park_cost", "area" });
         }
