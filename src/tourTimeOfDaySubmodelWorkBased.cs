@@ -264,9 +264,11 @@ namespace ModelComponent
             int hhId = tourData[col_tour_hhId];
             int parTourId = tourData[col_tour_parTourId];
 
-            // The search key is a one-element list holding personId, since the comparer only reads
-            // that column.
-            var pidx = personsInCurrentZone.BinarySearch(new int[] { personId }, comparerForPersonBaseSortById);
+            // The search key is a list holding personId at the personId column offset, since the
+            // comparer only reads that column.
+            var personKey = new int[col_personBase_personId + 1];
+            personKey[col_personBase_personId] = personId;
+            var pidx = personsInCurrentZone.BinarySearch(personKey, comparerForPersonBaseSortById);
             if (pidx < 0)
                 throw new ModelFrameworkException(ModelFrameworkException.Subtype.Data, "Could not find personId in persons for current zone");
             IList person = personsInCurrentZone[pidx];
