@@ -264,17 +264,15 @@ namespace ModelComponent {
             // first; a flag left from the previous alternative would otherwise leak into this one.
             Array.Clear(altSpecificData, 0, altSpecificData.Length);
             // Intervals are half-hours, so half the interval difference is the duration in hours.
-            // Example: arrival 10, departure 13 gives 1.5. The flag names below follow that: Dur30
-            // is 1 hour, Dur1h is 2 hours, Dur90 is 3 hours and Dur2h is 4 hours, not the minutes
-            // the names suggest.
+            // Example: arrival 10, departure 13 gives 1.5, which sets only the Dur90 flags.
             double departHrOfDay = (departure - arrival) / 2.0;
             // Durations strictly above 3 hours count here, so a 3-hour tour falls only under the
             // Dur90 flags and not under DurationGt3Hr.
             bool duractionGt3hPlus = departHrOfDay > 3;
-            bool departOneHour = departHrOfDay == 1;
-            bool departTwoHour = departHrOfDay == 2;
-            bool departThreeHour = departHrOfDay == 3;
-            bool departFourHour = departHrOfDay == 4;
+            bool tourDur30 = departHrOfDay == 0.5;
+            bool tourDur1h = departHrOfDay == 1;
+            bool tourDur90 = departHrOfDay == 1.5;
+            bool tourDur2h = departHrOfDay == 2;
             OutingPurposes tourPurp = (OutingPurposes)tourData[col_tour_tourPurp];
             bool socRecTour = (tourPurp & OutingPurposes.SocialRecreation) > 0;
             bool shopTour = (tourPurp & OutingPurposes.Shop) > 0;
@@ -294,18 +292,18 @@ namespace ModelComponent {
             altSpecificData[col_asv_arrPartUse] = personTourDaySlots.SlotIsAvailableButPartlyUsedForArrival(departure) ? 1 : 0;
             altSpecificData[col_asv_depPartUse] = personTourDaySlots.SlotIsAvailableButPartlyUsedForDeparture(arrival) ? 1 : 0;
 
-            altSpecificData[col_asv_mealDur30] = (mealTour && departOneHour) ? 1 : 0;
-            altSpecificData[col_asv_mealDur1h] = (mealTour && departTwoHour) ? 1 : 0;
-            altSpecificData[col_asv_mealDur90] = (mealTour && departThreeHour) ? 1 : 0;
-            altSpecificData[col_asv_mealDur2h] = (mealTour && departFourHour) ? 1 : 0;
-            altSpecificData[col_asv_shopDur30] = (shopTour && departOneHour) ? 1 : 0;
-            altSpecificData[col_asv_shopDur1h] = (shopTour && departTwoHour) ? 1 : 0;
-            altSpecificData[col_asv_shopDur90] = (shopTour && departThreeHour) ? 1 : 0;
-            altSpecificData[col_asv_shopDur2h] = (shopTour && departFourHour) ? 1 : 0;
-            altSpecificData[col_asv_pBusDur30] = (perBusTour && departOneHour) ? 1 : 0;
-            altSpecificData[col_asv_pBusDur1h] = (perBusTour && departTwoHour) ? 1 : 0;
-            altSpecificData[col_asv_pBusDur90] = (perBusTour && departThreeHour) ? 1 : 0;
-            altSpecificData[col_asv_pBusDur2h] = (perBusTour && departFourHour) ? 1 : 0;
+            altSpecificData[col_asv_mealDur30] = (mealTour && tourDur30) ? 1 : 0;
+            altSpecificData[col_asv_mealDur1h] = (mealTour && tourDur1h) ? 1 : 0;
+            altSpecificData[col_asv_mealDur90] = (mealTour && tourDur90) ? 1 : 0;
+            altSpecificData[col_asv_mealDur2h] = (mealTour && tourDur2h) ? 1 : 0;
+            altSpecificData[col_asv_shopDur30] = (shopTour && tourDur30) ? 1 : 0;
+            altSpecificData[col_asv_shopDur1h] = (shopTour && tourDur1h) ? 1 : 0;
+            altSpecificData[col_asv_shopDur90] = (shopTour && tourDur90) ? 1 : 0;
+            altSpecificData[col_asv_shopDur2h] = (shopTour && tourDur2h) ? 1 : 0;
+            altSpecificData[col_asv_pBusDur30] = (perBusTour && tourDur30) ? 1 : 0;
+            altSpecificData[col_asv_pBusDur1h] = (perBusTour && tourDur1h) ? 1 : 0;
+            altSpecificData[col_asv_pBusDur90] = (perBusTour && tourDur90) ? 1 : 0;
+            altSpecificData[col_asv_pBusDur2h] = (perBusTour && tourDur2h) ? 1 : 0;
 
             // The helper alternative keeps the same array between calls, so it has to be told that
             // the contents changed; otherwise CalculateDurableUtilityPart could return the utility
