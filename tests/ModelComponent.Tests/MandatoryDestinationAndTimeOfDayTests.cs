@@ -205,6 +205,30 @@ def hb(subs, persons='InputPersons', ntEnd=5.5, ids=['personId', 'persTourId']):
         }
 
         [Fact]
+        public void HomeBasedTimeOfDay_ReadsPlainPersonsWithMoreColumnsAndTimesEachTourOnItsOwnZonePair()
+        {
+            // Persons 1 to 8 go to work from zone 1 to 4; after the first, the school submodel
+            // times a tour inside zone 1. Without that tour, the work tours must get the same
+            // slots. The persons file has a column after hhzon.
+            var tourColumns = new[] { "personId", "hhId", "persTourId", "tourPurp", "personType", "cType2", "homeZoneId", "destZoneId", "hhinc5s", "tourCount" };
+            var work = Enumerable.Range(1, 8).Select(p => new double[] { p, p, 1, Work, 7, 0, 1, 4, 2, 1 }).ToArray();
+            var school = new double[] { 9, 9, 1, School, 2, 1, 1, 1, 2, 1 };
+            var runs = new[] { work.Take(1).Append(school).Concat(work.Skip(1)), work }.Select(tours =>
+            {
+                string dir = Setup("work()", "school()", "hb({'work': 'work.py', 'school': 'school.py'})");
+                Dbf(dir, "tours", tourColumns, tours.ToArray());
+                Dbf(dir, "persons", new[] { "personId", "hhzon", "age" }, Enumerable.Range(1, 9).Select(p => new double[] { p, 1, 6 }).ToArray());
+                Assert.Equal(0, Build(dir, "tod").Run());
+                var slots = Read(dir, "todOut").ToDictionary(r => (int)Value(r, 0), r => (arr: Slot(Value(r, 3)), dep: Slot(Value(r, 4))));
+                var schedules = Read(dir, "schedules").ToDictionary(r => (int)Value(r, 0));
+                Assert.All(slots, s => Assert.Equal(new[] { 1.0, 1UL << s.Value.arr, 1UL << s.Value.dep, Range(s.Value.arr, s.Value.dep) },
+                    Enumerable.Range(1, 4).Select(c => Value(schedules[s.Key], c))));
+                return Enumerable.Range(1, 8).Select(p => slots[p]).ToList();
+            }).ToList();
+            Assert.Equal(runs[1], runs[0]);
+        }
+
+        [Fact]
         public void WorkBasedTimeOfDay_PlacesSubtoursInsideTheParentWorkTourWithoutOverlap()
         {
             string dir = Setup("wb()", "tod('TourTimeOfDayWorkBased', {'wb': 'wb.py'}, ['personId', 'persTourId', 'parArrive', 'parDepart', 'arrival', 'departure', 'duration'])");
@@ -231,6 +255,25 @@ def hb(subs, persons='InputPersons', ntEnd=5.5, ids=['personId', 'persTourId']):
             Assert.Equal(new[] { (6.0, 16.5), (6.0, 16.5), (12.0, 18.0), (8.0, 8.0) }, tours.Select(r => (Value(r, 2), Value(r, 3))));
             Assert.All(tours, r => Assert.True(Value(r, 2) <= Value(r, 4) && Value(r, 4) <= Value(r, 5) && Value(r, 5) <= Value(r, 3)));
             Assert.True(Value(tours[1], 4) >= Value(tours[0], 5) || Value(tours[1], 5) <= Value(tours[0], 4));
+        }
+
+        [Fact]
+        public void WorkBasedTimeOfDay_FindsThePersonWhereverItsIdColumnStands()
+        {
+            string dir = Setup("wb()", "tod('TourTimeOfDayWorkBased', {'wb': 'wb.py'}, ['personId', 'persTourId', 'parArrive', 'parDepart', 'arrival', 'departure', 'duration'])");
+            Dbf(dir, "tours", new[] { "personId", "persTourId", "tourPurp", "hhId", "homeZoneId", "origZoneId", "hhinc5s", "destZoneId", "parTourId" },
+                new double[] { 1011, 11, 520, 101, 1, 2, 2, 2, 1 });
+            Dbf(dir, "parentFirst", new[] { "personId", "hhId", "persTourId", "homeZoneId", "tourPurp", "arrival:F", "departure:F" }, new double[] { 1011, 101, 1, 1, Work, 6.0, 16.5 });
+            Dbf(dir, "parentSecond", new[] { "personId", "hhId", "persTourId", "homeZoneId", "tourPurp", "arrival:F", "departure:F" });
+            Dbf(dir, "personBase", new[] { "hhId", "hhzon", "personId", "hhinc5s", "ptypeDAP", "gender", "age" }, new double[] { 101, 1, 1011, 2, 7, 1, 6 });
+            Dbf(dir, "hhBase", new[] { "hhId", "hhinc5s", "hhzon" }, new double[] { 101, 2, 1 });
+            Dbf(dir, "hhModeled", new[] { "hhId", "homeZoneId", "nC_SAH" }, new double[] { 101, 1, 0 });
+
+            Assert.Equal(0, Build(dir, "tod").Run());
+
+            var tour = Read(dir, "todOut").Single();
+            Assert.Equal(1011.0, Value(tour, 0));
+            Assert.True(6.0 <= Value(tour, 4) && Value(tour, 4) <= Value(tour, 5) && Value(tour, 5) <= 16.5);
         }
 
         [Fact]

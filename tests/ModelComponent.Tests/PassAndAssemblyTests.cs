@@ -263,5 +263,9 @@ public class PassAndAssemblyTests
         merge.Matching(null, side, 1, out carried);
         Assert.Equal(new[] { 3, 4 }, Positions(merge.Matching(carried, side, 4, out carried)));
         Assert.Equal(5, (int)carried[1]);
+
+        // no carried record, and the stream starts below the wanted zone
+        Assert.Equal(new[] { 1, 2 }, Positions(merge.Matching(null, Stream(1, 2, 2, 3), 2, out carried)));
+        Assert.Equal(3, (int)carried[1]);
     }
 }
