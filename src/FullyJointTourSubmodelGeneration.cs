@@ -408,7 +408,7 @@ namespace ModelComponent
                     {
                         // Only durable copies raise the flag; transient copies change values
                         // without forcing a durable recalculation.
-                        recalcDurables |= utils.CopyArrayRange((IList)((dataReference.AllData[0]) as IList), durableValues, map);
+                        recalcDurables |= utils.CopyArrayRange(dataReference.AllData[0] as IList, durableValues, map);
                     }
 
                 }
@@ -420,7 +420,7 @@ namespace ModelComponent
                 {
                     foreach (ArrayToArrayMap map in TransientValueMaps[key])
                     {
-                        utils.CopyArrayRange((IList)((dataReference.AllData[0]) as IList), transientValues, map);
+                        utils.CopyArrayRange(dataReference.AllData[0] as IList, transientValues, map);
                     }
                 }
             }

@@ -202,7 +202,7 @@ namespace ModelComponent
                     {
                         // Durable values are not cleared between rows, so unmapped slots keep the
                         // defaults that were loaded from Constants.
-                        changedInThisRow |= utils.CopyArrayRange( personRecord as IList, durableValues, map );
+                        changedInThisRow |= utils.CopyArrayRange( personRecord, durableValues, map );
                     }
                     #endregion
   
@@ -256,28 +256,28 @@ namespace ModelComponent
 
                             int nOutputColumns = 0;
                             object[] @out = new object[ outputColumns.Count ];
-                            @out[ nOutputColumns++ ] = (int)rowLevelSeed;  // personId
+                            @out[ nOutputColumns++ ] = rowLevelSeed;  // personId
                             // Tour ids restart at firstIndNonManTourId for every person and rise
                             // by one per record; the tourId column is two digits wide, so the
                             // start value plus the person's tour count must stay below 100.
-                            @out[ nOutputColumns++ ] = (int)rowTourId++;  // tourId
+                            @out[ nOutputColumns++ ] = rowTourId++;  // tourId
                             // Purpose codes are written offset by 1024, so Meal (index 0) becomes
                             // 1024 plus its enum value; this relies on the sub-tour array order
                             // matching the keys 0..4 of indexToTourPurpose, and a sixth entry
                             // would throw KeyNotFoundException.
                             @out[ nOutputColumns++ ] = (int)indexToTourPurpose[purposeIndex] + 1024;  // tourType 
                             @out[ nOutputColumns++ ] = Convert.ToInt32( dataRecord[ individualPersons.GetDataOffset( "homeZnId" ) ] );  // homeZnId
-                            @out[ nOutputColumns++ ] = (int)totalInmTours;  // nINMTours, same for all
+                            @out[ nOutputColumns++ ] = totalInmTours;  // nINMTours, same for all
                             // nAllTours adds the tours implied by the person's daily activity
                             // pattern to the individual non-mandatory count; the nTours column is
                             // one digit, so totals above 9 do not fit.
-                            @out[ nOutputColumns++ ] = (int)( totalInmTours + dap.NumberOfDapTours() );  // nAllTours
+                            @out[ nOutputColumns++ ] = totalInmTours + dap.NumberOfDapTours();  // nAllTours
                             @out[ nOutputColumns++ ] = dataRecord.GetInt( individualPersons.GetDataOffset( "adult1Kids" ) ); //adult1kids
-                            @out[ nOutputColumns++ ] = (int)tourgenenum;  // TourGenEnum
+                            @out[ nOutputColumns++ ] = tourgenenum;  // TourGenEnum
                             @out[ nOutputColumns++ ] = dataRecord.GetInt( individualPersons.GetDataOffset( "ptypeDAP" )); // ptypeDAP
                             // The probability is floored at 0.0001 so a near-zero share is never
                             // written as zero in the column of width 10 with 8 decimals.
-                            @out[ nOutputColumns++ ] = (double)System.Math.Max( p, 0.0001 ); // the probability
+                            @out[ nOutputColumns++ ] = System.Math.Max( p, 0.0001 ); // the probability
                             outputTours.WriteRecord( @out );
                         }
                    }

@@ -382,9 +382,9 @@ public class SchoolLocation:ModelComponent,ISizeFunctionConsumer,ISegmented,ILog
 				int choiceindex = choice - 1;
 				
 				object[] record = new object[OutputSchoolLocation.Header.Count];
-				record[0] = (object)personid;
-				record[1] = (object)tazzero;
-				record[2] = (object)choice;
+				record[0] = personid;
+				record[1] = tazzero;
+				record[2] = choice;
 				
 				// Persons with ctype 1 are written out but neither consume enrollment nor enter
 				// the summary statistics.
@@ -393,7 +393,7 @@ public class SchoolLocation:ModelComponent,ISizeFunctionConsumer,ISegmented,ILog
 					// Counts each non-first-type child placed in the chosen zone (index = zone -
 					// 1) so the enrollment term below can fall as the zone fills.
 					double tourtotal = ++totalEnrollLimitScales[choiceindex];
-					IList zonesRecord = Zones.AllData[(int)choiceindex] as IList;
+					IList zonesRecord = Zones.AllData[choiceindex] as IList;
 					double tot_school_enrol = zonesRecord.GetDouble(col_zones_k12_enrol);
 					// A zone with zero or negative enrollment keeps the floor value, matching the
 					// log(ZeroTolerance) seeded for zero-enrollment zones before the loop.

@@ -155,7 +155,7 @@ namespace ModelComponent
                         // Home zone ids are 1-based and the zone table is 0-based, so home zone 12
                         // reads zones.AllData[11]. This assumes zone rows are stored in zone-id
                         // order.
-                        hhZone = (int)startSegmentRow.Value;
+                        hhZone = startSegmentRow.Value;
                         hhZone--;
 
                         IList zoneRow = zones.AllData[hhZone] as IList;
@@ -188,7 +188,7 @@ namespace ModelComponent
                                 priorZone = -1;
                             }
 
-                            int age = ((int)currentRow.GetInt(ageOffset));
+                            int age = currentRow.GetInt(ageOffset);
                             AgeTypeEnum ageType = (AgeTypeEnum)age;
 
                             // The age column holds an AgeTypeEnum value. Grade10 and PostSecondary

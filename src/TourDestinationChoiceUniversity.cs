@@ -466,7 +466,7 @@ namespace ModelComponent
 
                             // Column 1 (the "lnrtdist" distance) depends only on the home zone, so
                             // it is reloaded only when the home zone changes.
-                            if (currentHomeZoneId != (int)(homeZoneId))
+                            if (currentHomeZoneId != homeZoneId)
                             {
                                 if (this.sizeFunctionIsSegmented)
                                 {
@@ -498,14 +498,14 @@ namespace ModelComponent
                                 // set for the previous tour's work zone is cleared first, so at
                                 // most one zone carries a 1. If this step is skipped, flags from
                                 // earlier tours pile up across the run.
-                                locationValues[(int)currentWorkZoneId - 1, (int)2] = 0;
+                                locationValues[currentWorkZoneId - 1, 2] = 0;
                             }
                             if (currentWorkZoneIdCandi != NO_ZONE)
                             {
                                 // The current tour's work zone is flagged, and NO_ZONE (-1) means
                                 // no work zone. Any other value has to lie between 1 and NZONES,
                                 // or the row index falls outside the array.
-                                locationValues[(int)currentWorkZoneIdCandi - 1, (int)2] = 1;
+                                locationValues[currentWorkZoneIdCandi - 1, 2] = 1;
                             }
 
 
@@ -619,9 +619,9 @@ namespace ModelComponent
 
             // 4 arrival periods by 4 return periods gives 16 cells, flattened row by row. Arrival
             // 2 with return 3, for example, lands at 2*4+3 = 11.
-            this.timeOfDayDistributions = new Double[(int)(N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS)];
-            this.simulatedArrivalsForTODDistributionPick = new Double[(int)(N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS)];
-            this.simulatedDeparturesForTODDistributionPick = new Double[(int)(N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS)];
+            this.timeOfDayDistributions = new Double[N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS];
+            this.simulatedArrivalsForTODDistributionPick = new Double[N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS];
+            this.simulatedDeparturesForTODDistributionPick = new Double[N_SIMULATED_TIME_PERIODS * N_SIMULATED_TIME_PERIODS];
             for (int arrive_index = 0; arrive_index < N_SIMULATED_TIME_PERIODS; arrive_index++)
             {
                 for (int return_index = 0; return_index < N_SIMULATED_TIME_PERIODS; return_index++)

@@ -98,7 +98,7 @@ namespace ModelComponent
             {
                 // NaN means no slot has been chosen yet, before Run or after PrepareModel reset
                 // it.
-                return ArrivalSlot == null ? (double)Double.NaN : ArrivalSlot.Value.ToMidnightBased24HrTime();
+                return ArrivalSlot == null ? Double.NaN : ArrivalSlot.Value.ToMidnightBased24HrTime();
             }
         }
         /// <summary>
@@ -108,7 +108,7 @@ namespace ModelComponent
         {
             get
             {
-                return DepartureSlot == null ? (double)Double.NaN : DepartureSlot.Value.ToMidnightBased24HrTime();
+                return DepartureSlot == null ? Double.NaN : DepartureSlot.Value.ToMidnightBased24HrTime();
             }
         }
         /// <summary>

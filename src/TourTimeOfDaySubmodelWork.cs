@@ -90,7 +90,7 @@ namespace ModelComponent
             AlternativeSpecificValues.AllData = dataArray;
 
             // Only the first set of derived value coefficients is used by this helper.
-            helperAlternative = new Alternative((object)0, 0, altSpecificData, new double[0], this.ComponentBase.derivedValueCoeffs[0], new double[0], recalcFlag);
+            helperAlternative = new Alternative(0, 0, altSpecificData, new double[0], this.ComponentBase.derivedValueCoeffs[0], new double[0], recalcFlag);
 
             #region GetDataOffsets
             

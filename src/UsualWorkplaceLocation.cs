@@ -635,10 +635,10 @@ namespace ModelComponent
                                 {
                                     System.Console.WriteLine(String.Format("current zone id {0} is less than previous zone id {1}, indicating bad incoming sort", currentZoneId, previousZoneId));
                                 }
-                                rtDistRow = distReader["dapdist", ((int)currentZoneId)];
-                                double[] rtLnDistRow = distReader["lnrtdist", ((int)currentZoneId)];
+                                rtDistRow = distReader["dapdist", currentZoneId];
+                                double[] rtLnDistRow = distReader["lnrtdist", currentZoneId];
 
-                                transitAccessRow = transitAccess[((int)currentZoneId)];
+                                transitAccessRow = transitAccess[currentZoneId];
 
                                 for (int d = 0; d < NZONES; ++d)
                                 {
@@ -650,7 +650,7 @@ namespace ModelComponent
                                 // current home zone carries a 1.
                                 if (previousZoneId != Int32.MinValue)
                                 {
-                                    locationValuesTables[((int)previousZoneId) - 1, this.offset_locationValueIntraz] = 0;
+                                    locationValuesTables[previousZoneId - 1, this.offset_locationValueIntraz] = 0;
                                 }
 
                                 // notice that we always set the intracounty/local value even if the highway path artificially disallowed intracounty travel.
@@ -686,7 +686,7 @@ namespace ModelComponent
                             // Walk transit access to work requires a positive transit access value
                             // at both the work end and the home end.
                             bool workBelowCong = transitAccessRow[chosenAltIndex] > 0.0;
-                            double[] workIncActivity = transitAccess[((int)workId)];
+                            double[] workIncActivity = transitAccess[workId];
                             bool HomeBelowCong = workIncActivity[hhZoneOrigin] > 0.0;
                             // Working in the home zone always counts as walk access.
                             if (workId == currentZoneId)
@@ -702,7 +702,7 @@ namespace ModelComponent
                             // For example, with tot_emp 10 and scale 1.2 the first choice gives
                             // (12-1)/12 ≈ 0.917.
                             double chosenZoneSize = ++zonesize[chosenAltIndex];
-                            IList workZoneInput = zonesInput.AllData[(int)(workId - 1)] as IList;
+                            IList workZoneInput = zonesInput.AllData[workId - 1] as IList;
                             double temp = workZoneInput.GetDouble(this.col_zones_tot_emp);
                             double dampingFactor = ZeroTolerance;
                             if ( temp > 0.0)
@@ -727,7 +727,7 @@ namespace ModelComponent
                             }
                             // Only later persons see this damping; the current choice has already
                             // been made.
-                            transientValuesTables[(int)(workId - 1), 0] = Math.Log(dampingFactor); // Set the size term of the chosen destination
+                            transientValuesTables[workId - 1, 0] = Math.Log(dampingFactor); // Set the size term of the chosen destination
 
                             owpDbf.WriteRecord(owpOutput);
 
