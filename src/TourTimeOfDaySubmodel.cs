@@ -414,8 +414,8 @@ namespace ModelComponent
                         }
 
                         int arrPeriod = IntervalToPeriodMap[arrIdx];
-                        double genTimeArr = GenTimePrecomputes[0, arrPeriod];
-                        double genCostArr = GenTimePrecomputes[1, arrPeriod];
+                        double genTimeArr = GenTimePrecomputes[TourTimeOfDay.InVehicleTimeIdx, arrPeriod];
+                        double genCostArr = GenTimePrecomputes[TourTimeOfDay.CostIdx, arrPeriod];
                         double localsumDepExpUtilities = 0;
                         // Departure is never before arrival, so same-interval tours have duration
                         // zero.
@@ -437,8 +437,8 @@ namespace ModelComponent
                                     pmCongestion *= CongestionShifts[depIdx >= pmCongStartInterval + pmPivotOffset ? pmCongShiftLateIdx : pmCongShiftEarlyIdx];
                                 }
                                 int depPeriod = IntervalToPeriodMap[depIdx];
-                                double genTimeDep = GenTimePrecomputes[2, depPeriod];
-                                double genCostDep = GenTimePrecomputes[3, depPeriod];
+                                double genTimeDep = GenTimePrecomputes[TourTimeOfDay.DestToOrigOffset, depPeriod];
+                                double genCostDep = GenTimePrecomputes[TourTimeOfDay.DestToOrigOffset + 1, depPeriod];
                                 // Cost is divided by 100 and times 60 / value-of-time, turning it
                                 // into minutes. For example, 200 at value 12 adds 10 minutes.
                                 double Udt = (genTimeArr + genTimeDep + (OutOfVehicleWeight * OutOfVehicleTime) + ((genCostArr + genCostDep) / 100.0) * (60.0 / incomeSegmentValueOfTime)) * autoTotGenTimeCoeff;
