@@ -415,15 +415,15 @@ namespace ModelComponent {
                     }
 
                     foreach (string curDerivedDataName in DerivedValues.DataNames) {
-                        // The loop variable names do not match their roles. arrIndex steps 0 then
-                        // 2 and carries the transponder flag. depIndex steps 0 then 1 and carries
-                        // the transit-pass flag. Their sum is the pass index that ComputeLogsum
-                        // rebuilds from hasTransitPass and hasTransponder.
-                        for (int arrIndex = 0; arrIndex <= 2; arrIndex += 2) {
-                            bool transponder = arrIndex == 2;  //helper var; need to know 1st two or last two
-                            for (int depIndex = 0; depIndex <= 1; depIndex++) {
-                                bool transitPass = depIndex == 1;  //helper var; need to know odd or even
-                                int combinedIndex = arrIndex + depIndex;
+                        // transponderIndex steps 0 then 2 and carries the transponder flag.
+                        // transitPassIndex steps 0 then 1 and carries the transit-pass flag. Their
+                        // sum is the pass index that ComputeLogsum rebuilds from hasTransitPass and
+                        // hasTransponder.
+                        for (int transponderIndex = 0; transponderIndex <= 2; transponderIndex += 2) {
+                            bool transponder = transponderIndex == 2;  //helper var; need to know 1st two or last two
+                            for (int transitPassIndex = 0; transitPassIndex <= 1; transitPassIndex++) {
+                                bool transitPass = transitPassIndex == 1;  //helper var; need to know odd or even
+                                int combinedIndex = transponderIndex + transitPassIndex;
 
                                 // Each time-of-day row is filled using one representative slot per
                                 // leg: AM peak or off-peak arrival paired with PM peak or off-peak
