@@ -356,20 +356,20 @@ namespace ModelComponent
         {
             // One buffer is reused for every row, so WriteRecord must use the values before the
             // next CopyTo.
-            object[] tourData = new object[OutputPersonDaySchedules.DataNames.Count];
+            object[] personData = new object[OutputPersonDaySchedules.DataNames.Count];
             foreach (var person in personSchedulesForHomeZone)
             {
-                if (person.Count == tourData.Length)
-                    person.CopyTo(tourData, 0);
+                if (person.Count == personData.Length)
+                    person.CopyTo(personData, 0);
                 else
                 {
-                    tourData[OutputPersonDaySchedules.GetDataOffset("personId")] = person[col_person_personId];
-                    tourData[OutputPersonDaySchedules.GetDataOffset("homeZoneId")] = person[col_person_homeZoneId];
-                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsArriv")] = person[col_person_slotsArriv];
-                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsDeprt")] = person[col_person_slotsDeprt];
-                    tourData[OutputPersonDaySchedules.GetDataOffset("slotsUsed")] = person[col_person_slotsUsed];
+                    personData[OutputPersonDaySchedules.GetDataOffset("personId")] = person[col_person_personId];
+                    personData[OutputPersonDaySchedules.GetDataOffset("homeZoneId")] = person[col_person_homeZoneId];
+                    personData[OutputPersonDaySchedules.GetDataOffset("slotsArriv")] = person[col_person_slotsArriv];
+                    personData[OutputPersonDaySchedules.GetDataOffset("slotsDeprt")] = person[col_person_slotsDeprt];
+                    personData[OutputPersonDaySchedules.GetDataOffset("slotsUsed")] = person[col_person_slotsUsed];
                 }
-                OutputPersonDaySchedules.WriteRecord(tourData);
+                OutputPersonDaySchedules.WriteRecord(personData);
             }
         }
     }
