@@ -243,17 +243,16 @@ namespace ModelComponent
 
             int i = householdBaseData.FirstRow()[col_hhBase_hhid];
 
-            int noCars = householdsModeledData.FirstRow()[col_hhM_nCars];
-            // Despite its name, noCars holds the car count; the flag is 1 only for a zero-car
-            // household.
-            derivedArray[col_derived_noCarsInHh] = noCars != 0 ? 0 : 1;
+            int nCars = householdsModeledData.FirstRow()[col_hhM_nCars];
+            // The flag is 1 only for a zero-car household.
+            derivedArray[col_derived_noCarsInHh] = nCars != 0 ? 0 : 1;
 
 
             int hftw = householdBaseData.FirstRow()[col_hhBase_hftw];
             int hptw = householdBaseData.FirstRow()[col_hhBase_hptw];
             int workers = hftw + hptw;
 
-            derivedArray[col_derived_workersGTcars] = workers > noCars ? 1 : 0;
+            derivedArray[col_derived_workersGTcars] = workers > nCars ? 1 : 0;
             int hhSize = householdBaseData.FirstRow()[col_hhBase_hhsize];
 
             derivedArray[col_derived_hhSizeEqualsTwo] = (hhSize == 2) ? 1 : 0;

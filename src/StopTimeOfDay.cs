@@ -400,10 +400,10 @@ namespace ModelComponent
 
                                 int firstAvailable = 0;
                                 int lastAvailable = 47;
-                                // Despite its name, this holds the outbound escort person's type.
-                                // It is passed as the escort type on first-half-tour trips, and
-                                // stays 0 when there is no outbound escort.
-                                int tourTimePeriod = 0;
+                                // The outbound escort person's type is passed as the escort type
+                                // on first-half-tour trips, and stays 0 when there is no outbound
+                                // escort.
+                                int hh1EscPersType = 0;
                                 int hh2EscPersType = 0;
                                 if (tourPurpose == OutingPurposes.School)
                                 {
@@ -418,7 +418,7 @@ namespace ModelComponent
                                         escortPerson = personDataChunk.Find(findEscortPredicate);
                                         // The escort person must be in the same zone chunk as the
                                         // escorted person.
-                                        tourTimePeriod = escortPerson.GetInt(personTypeIdx);
+                                        hh1EscPersType = escortPerson.GetInt(personTypeIdx);
                                     }
                                     if (!tour.IsEmpty(tourEscortPersonInIdx))
                                     {
@@ -555,18 +555,18 @@ namespace ModelComponent
                                         if (firstStop.GetInt(stopPurposeIdx) == (int)LANTEBEXModelPurpose.HomePurpose)
                                         {
                                             //calculate distance between origin and destination for home trip
-                                            OutputTrip(lastOrigin, firstDestTime, tourTimePeriod, (int)mode, firstTripId, firstStop, GetDistance(lastOrigin, firstStop.GetInt(stopDestZoneIdx)));
+                                            OutputTrip(lastOrigin, firstDestTime, hh1EscPersType, (int)mode, firstTripId, firstStop, GetDistance(lastOrigin, firstStop.GetInt(stopDestZoneIdx)));
                                         }
                                         else
                                         {
-                                            OutputTrip(lastOrigin, firstDestTime, tourTimePeriod, (int)mode, firstTripId, firstStop);
+                                            OutputTrip(lastOrigin, firstDestTime, hh1EscPersType, (int)mode, firstTripId, firstStop);
                                         }
                                         firstTripId++;
                                         firstDestTime = firstStop.GetDouble(stopTimeIdx);
                                         lastOrigin = firstStop.GetInt(stopDestZoneIdx);
                                     }
                                     //// Output Final Trip
-                                    OutputLastTripForHalfTour(tourDest, tour.GetDouble(tourArrivalIdx), tourTimePeriod, (int)mode, firstTripId, firstStop);
+                                    OutputLastTripForHalfTour(tourDest, tour.GetDouble(tourArrivalIdx), hh1EscPersType, (int)mode, firstTripId, firstStop);
 
                                 }
                                 // no stops, covered with else for nonstopHalfTour
@@ -577,7 +577,7 @@ namespace ModelComponent
                                 }
                                 else if (tourPurpose != OutingPurposes.School || tour.IsEmpty(tourEscortPersonOutIdx))
                                 {
-                                    OutputNonstopHalfTour(tourArrivalIdx, personType, tour, tourPurpose, mode, tourOrigin, tourTimePeriod, 1);
+                                    OutputNonstopHalfTour(tourArrivalIdx, personType, tour, tourPurpose, mode, tourOrigin, hh1EscPersType, 1);
                                 }
 
                                 //Begin HT2

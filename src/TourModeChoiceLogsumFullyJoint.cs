@@ -233,9 +233,8 @@ namespace ModelComponent
             int nSchools = nSchools1 + nSchools2;
             int nUnivers = nUnivers1 + nUnivers2;
 
-            // Despite its name, this total also includes work, school and university stops. Any
-            // stop of any listed purpose sets "stops".
-            int nonMandatoryCount = nMeals + nPerBuss + nSocials + nEscorts + nSchEscs + nWorks + nShops + nUnivers + nSchools;
+            // Any stop of any listed purpose, work, school and university included, sets "stops".
+            int stopCount = nMeals + nPerBuss + nSocials + nEscorts + nSchEscs + nWorks + nShops + nUnivers + nSchools;
 
             int incomeIndex = householdBaseData[col_hhBase_hhinc5s];
 
@@ -249,7 +248,7 @@ namespace ModelComponent
             int nChildren = (int)tourData[col_tour_nChildren];
  
             derivedDurableData[col_derivedDurables_mix_dens] = zone.GetDouble(col_zones_mix_dens);
-            derivedDurableData[col_derivedDurables_stops] = nonMandatoryCount > 0 ? 1 : 0;
+            derivedDurableData[col_derivedDurables_stops] = stopCount > 0 ? 1 : 0;
             // This is an exact match: if the masked purpose has Shop combined with any other stop
             // purpose, shopTour stays 0. The same applies to mealTour.
             derivedDurableData[col_derivedDurables_shopTour] = singlePurpose == OutingPurposes.Shop ? 1 : 0;

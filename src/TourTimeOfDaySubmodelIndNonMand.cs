@@ -307,8 +307,8 @@ namespace ModelComponent
             PersonTourDaySlots newSlotsWithThisTour = new PersonTourDaySlots(personTourDaySlots);
             newSlotsWithThisTour.AddTour(arrival, departure);
             // Free slots are counted in half-hour units and halved, so 20 free slots give 10
-            // hours; despite the name, the value is in hours, not minutes.
-            double tourFlexibilityComponent_MinutesAvailableDuringDay = newSlotsWithThisTour.GetAllFreeSlots() / 2d;
+            // hours.
+            double tourFlexibilityComponent_HoursAvailableDuringDay = newSlotsWithThisTour.GetAllFreeSlots() / 2d;
             // Slots are half-hours, so arrival 10 and departure 14 give 4.0, which sets only the
             // two-hour duration flags; durations over two hours set none of them.
             double tourDurationHslots = departure - arrival;
@@ -329,7 +329,7 @@ namespace ModelComponent
             // Applies only to persons whose female column is exactly 1; any other value counts as
             // not female.
             v[col_asv_femaleTravel10PmTo3Am] = female && arrival >= 38 ? 1 : 0;
-            v[col_asv_totalAvailTime] = tourFlexibilityComponent_MinutesAvailableDuringDay;
+            v[col_asv_totalAvailTime] = tourFlexibilityComponent_HoursAvailableDuringDay;
             int nInmTours = Convert.ToInt32(tourData[col_tour_nInmTours]);
             int tourId = tourData[col_tour_tourId];
             // Tour ids for individual non-mandatory tours run consecutively from
@@ -338,7 +338,7 @@ namespace ModelComponent
             bool lastJointTourOfInmTour = tourId == firstIndNonManTourId + nInmTours - 1;
             v[col_asv_totalAvailTimeIfToursRemaining] = lastJointTourOfInmTour
                                                             ? 0
-                                                            : tourFlexibilityComponent_MinutesAvailableDuringDay;
+                                                            : tourFlexibilityComponent_HoursAvailableDuringDay;
             // Arrival part-use is tested at the departure slot and departure part-use at the
             // arrival slot; the slot class's arguments are named from the other tour's side, so
             // swapping them changes which overlap is scored.
