@@ -53,10 +53,6 @@ public class PostAADataAssembly:DataAssemblyComponent
         col_persons_ctype = persons.GetDataOffset("ctype");
         col_persons_gender = persons.GetDataOffset("gender");
 
-        //initialize custom sorting objects to data files
-        ComparerForIListSort childrenDataSortComparer = GetChildrenSortComparer(outputChildren);
-        ComparerForIListSort adultDataSortComparer = GetAdultsSortComparer(outputAdults);
-
         IList carsData = ncarsAA.AllData;
         // Indexes the car rows by their first column, the household id. A repeated id makes Add
         // throw.
@@ -94,6 +90,10 @@ public class PostAADataAssembly:DataAssemblyComponent
             // The child file reuses the same list, so it gets every adult column plus pchild5 and
             // pchild1.
             outputChildren.OpenFileForWriting(adultColDefs);
+
+            //initialize custom sorting objects to data files, whose columns are now defined
+            ComparerForIListSort childrenDataSortComparer = GetChildrenSortComparer(outputChildren);
+            ComparerForIListSort adultDataSortComparer = GetAdultsSortComparer(outputAdults);
             #endregion
 
             #region Process input file and write has data for output files im this loop

@@ -65,7 +65,8 @@ public class PassAndAssemblyTests
                 JobTestSupport.DbfReference("Persons", Path.Combine(dir, "persons.dbf")),
                 JobTestSupport.DbfReference("NCarsFromAA", Path.Combine(dir, "cars.dbf")),
                 JobTestSupport.DbfReference("OutputAdults", Path.Combine(dir, "outAdults.dbf"), adultColumns),
-                JobTestSupport.DbfReference("OutputChildren", Path.Combine(dir, "outChildren.dbf"), adultColumns.Concat(new[] { "pchild5", "pchild1" }).ToArray()),
+                // without columns: the job defines them (and sorts by them) as it writes
+                JobTestSupport.DbfReference("OutputChildren", Path.Combine(dir, "outChildren.dbf")),
             },
         };
 
