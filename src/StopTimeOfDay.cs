@@ -1156,10 +1156,10 @@ namespace ModelComponent
             // first set up day variables
             DayMemRef.Data[0][DayOffsetsMap["hasEarlierTour"]] = prevTour != null ? 1 : 0;
             DayMemRef.Data[0][DayOffsetsMap["hasLaterTour"]] = nextTour != null ? 1 : 0;
-            // Each flag is 1 when at least one or two stops remain counting this one. For example,
-            // stop index 1 of 3 gives 1 for both.
-            DayMemRef.Data[0][DayOffsetsMap["1+additionalStops"]] = stopIndex < stopCount ? 1 : 0;
-            DayMemRef.Data[0][DayOffsetsMap["2additionalStops"]] = (stopIndex + 1) < stopCount ? 1 : 0;
+            // Each flag is 1 when at least one or two stops of the half tour follow this one (the
+            // index counts from 0). For example, stop index 0 of 3 gives 1 for both.
+            DayMemRef.Data[0][DayOffsetsMap["1+additionalStops"]] = (stopIndex + 1) < stopCount ? 1 : 0;
+            DayMemRef.Data[0][DayOffsetsMap["2additionalStops"]] = (stopIndex + 2) < stopCount ? 1 : 0;
             // now set up stop variables
             foreach (string dataName in StopMemRef.DataNames)
             {

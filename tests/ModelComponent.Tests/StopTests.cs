@@ -233,7 +233,9 @@ public class StopTests
         Assert.InRange(time(1, 1, 2), 3.0, time(1, 1, 1));
         Assert.InRange(time(1, 1, 1), time(1, 1, 2), 8.0);
         Assert.InRange(time(1, 2, 1), 17.0, 19.0);
-        Assert.InRange(time(91, 1, 1), 8.0, 12.0);
+        // a stop that is followed by another on its half tour is held next to the tour's end (the
+        // submodel's 1+additionalStops term); the last one to be timed is not
+        Assert.InRange(time(91, 1, 1), 8.0, 11.5);
         Assert.InRange(time(91, 2, 1), 13.0, 17.0);
 
         // the trips of each half tour run from its origin through its stops to its destination,
@@ -494,7 +496,7 @@ public class StopTests
 
     /// <summary>
     /// A stop time-of-day submodel: a constant per number of half hours to the far end of the
-    /// window, person and tour terms, and four alternative-specific values.
+    /// window, person, day and tour terms, and four alternative-specific values.
     /// </summary>
     private static string TimeOfDaySubmodel(string dir, string name)
     {
@@ -504,8 +506,8 @@ public class StopTests
             modelComponentName = "StopTimeOfDaySubmodel",
             randomSeed = 31,
             durationConsts = Enumerable.Range(0, 48).Select(i => 0.5 - 0.1 * i),
-            shiftCoeffs = new[] { new[] { -0.05, 0.02 } },
-            shiftCoeffMap = new { Person = new[] { new[] { 0, 0, 2 } } },
+            shiftCoeffs = new[] { new[] { -0.05, 0.02, -20.0 } },
+            shiftCoeffMap = new { Person = new[] { new[] { 0, 0, 2 } }, Day = new[] { new[] { 2, 2, 1 } } },
             tourCoeffs = new[] { new[] { -0.1, 0.05 }, new[] { -0.2, 0.0 }, new[] { 0.1, -0.05 } },
             tourCoeffMap = new { Tour = new[] { new[] { 1, 0, 3 } } },
             derivedValueCoeffs = new[] { new[] { -0.3, 0.4, -0.2, 0.05 } },
