@@ -457,6 +457,7 @@ namespace ModelComponent
                                 int lastCompoundSegmentForSizeFn = int.MinValue;
                                 OutingPurposes lastStopPurpose = OutingPurposes.None;
                                 OutingPurposes lastTourPurpose = OutingPurposes.None;
+                                TimeSlot? lastArrTimeSlot = null, lastDepTimeSlot = null;
 
                                 // The size function and segment definitions are cloned per task,
                                 // because segmentation state is changed on them for every stop;
@@ -628,10 +629,10 @@ namespace ModelComponent
                                         }
 
                                         // The origin generalized times are recomputed only when
-                                        // origin, mode or tour purpose changes. This relies on
-                                        // tours with equal keys following one another in the
-                                        // chunk.
-                                        if (origZone != priorOriginZone || tourMode != lastWhichTour || tourPurpose != lastTourPurpose)
+                                        // origin, mode, tour purpose or the time slots of the
+                                        // matrices change. This relies on tours with equal keys
+                                        // following one another in the chunk.
+                                        if (origZone != priorOriginZone || tourMode != lastWhichTour || tourPurpose != lastTourPurpose || arrTimeSlot != lastArrTimeSlot || depTimeSlot != lastDepTimeSlot)
                                         {
                                             DeriveGenTimesFromSingleZoneToAllZones(generalizedTimesFromOriginZone[0], tourMode, origZone, transitMatricesByTourHalf[0], highwayMatricesByTourHalf[0], outOfVehicleFactor, AllZonesData);
                                             DeriveGenTimesFromSingleZoneToAllZones(generalizedTimesFromOriginZone[1], tourMode, origZone, transitMatricesByTourHalf[1], highwayMatricesByTourHalf[1], outOfVehicleFactor, AllZonesData);
@@ -989,6 +990,8 @@ namespace ModelComponent
                                         }
                                         lastWhichTour = tourMode;
                                         lastTourPurpose = tourPurpose;
+                                        lastArrTimeSlot = arrTimeSlot;
+                                        lastDepTimeSlot = depTimeSlot;
                                         priorOriginZone = origZone;
                                     }
                                 }

@@ -168,7 +168,7 @@ public class StopTests
         Assert.Equal(new[] { "hhzon", "hhinc5s", "hhid", "personId", "personType", "tourId", "tourPurpose", "stopId", "halfTour", "purpose",
             "destZone", "time", "distance", "tourMode", "locUtil", "sizeFun" }, stops.Names);
         // person, tour, tour purpose, half tour, purpose, tour mode, one row per stop
-        Assert.Equal(new[] { "11 1 2 1 1 1", "11 1 2 1 2 1", "11 1 2 2 16 1", "11 91 520 1 8 6", "12 2 1040 1 16 4", "12 2 1040 2 16 4" },
+        Assert.Equal(new[] { "11 1 2 1 1 1", "11 1 2 1 2 1", "11 1 2 2 16 1", "11 2 2 1 16 1", "11 91 520 1 8 6", "12 2 1040 1 16 4", "12 2 1040 2 16 4" },
             stops.Rows.Select(r => string.Join(" ", new[] { "personId", "tourId", "tourPurpose", "halfTour", "purpose", "tourMode" }
                 .Select(c => stops[r, c]))).OrderBy(s => s, StringComparer.Ordinal));
         Assert.All(stops.Rows, r => Assert.InRange(stops[r, "destZone"], 1, 3));
@@ -193,6 +193,21 @@ public class StopTests
         var transitStops = stops.Rows.Where(r => stops[r, "tourMode"] == 4).OrderBy(r => stops[r, "halfTour"]).ToList();
         Assert.Equal(new double[] { 2, 2 }, transitStops.Select(r => stops[r, "destZone"]));
         Assert.Equal(new double[] { 1, 0 }, transitStops.Select(r => stops[r, "locUtil"]));
+    }
+
+    /// <summary>
+    /// Person 11's second work tour (19-21, zone 1 to 3, driving) follows the first (8-17) and has
+    /// a stop on the way out. From 16.0 the highway skim takes 3 to or from zone 2 and 10 between
+    /// other zones; with the detour time as the only term, that stop goes to zone 2.
+    /// </summary>
+    [Fact]
+    public void StopDestinationTakesTheDetourTimesFromTheSkimOfEachToursHours()
+    {
+        string dir = Setup();
+        Assert.Equal(0, RunStopDestination(dir, new double[17].Select((c, i) => i == 3 ? 50.0 : 0).ToArray(), RetailEmployment));
+
+        var stops = Table.Read(Path.Combine(dir, "destinations.dbf"));
+        Assert.Equal(2, stops[stops.Rows.Single(r => stops[r, "personId"] == 11 && stops[r, "tourId"] == 2), "destZone"]);
     }
 
     /// <summary>
@@ -328,14 +343,15 @@ public class StopTests
         Func<string, string> f = name => Path.Combine(dir, name + ".dbf");
         JobTestSupport.WriteDbf(f("tours"), TourColumns,
             new object[] { 11, 1, 1, Work, 8.0, 17.0, 1, 3, 0, 0, 0, 0, 0, 0, 0 },
+            new object[] { 11, 1, 2, Work, 19.0, 21.0, 1, 3, 0, 0, 0, 0, 0, 0, 0 },
             new object[] { 12, 1, 2, IndNonMndShop, 8.0, 11.5, 1, 3, 0, 0, 0, 0, 0, 0, 0 });
         WriteWorkBasedTours(f("wbtours"), true);
-        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 12, 2, 1, 4 });
+        JobTestSupport.WriteDbf(f("modes"), ModeColumns, new object[] { 11, 1, 1, 1 }, new object[] { 11, 2, 1, 1 }, new object[] { 12, 2, 1, 4 });
         JobTestSupport.WriteDbf(f("wbmodes"), ModeColumns, new object[] { 11, 91, 1, 6 }, new object[] { 21, 91, 2, 1 });
         Func<int, int, int, int, int, int, object[]> stop = (person, ptype, tour, purpose, half, stopPurpose) =>
             new object[] { 1, 2, 1, person, ptype, tour, purpose, 1, half, stopPurpose, 0, 0.0, 0, 1, 10, 3 };
         JobTestSupport.WriteDbf(f("stops"), GeneratedStopColumns, stop(11, 7, 1, Work, 1, Work), stop(11, 7, 1, Work, 1, School),
-            stop(11, 7, 1, Work, 2, Shop), stop(12, 4, 2, IndNonMnd(Shop), 1, Shop), stop(12, 4, 2, IndNonMnd(Shop), 2, Shop));
+            stop(11, 7, 1, Work, 2, Shop), stop(11, 7, 2, Work, 1, Shop), stop(12, 4, 2, IndNonMnd(Shop), 1, Shop), stop(12, 4, 2, IndNonMnd(Shop), 2, Shop));
         JobTestSupport.WriteDbf(f("wbstops"), GeneratedStopColumns, stop(11, 7, 91, WorkBasedMeal, 1, Meal));
         string[] purposes = { "school", "work", "university", "escort", "fullyJoint", "workbased", "indNonMnd" };
         var config = new Dictionary<string, object>
@@ -364,10 +380,13 @@ public class StopTests
                     new { name = "PeakWalkToTransit", file = Path.Combine(dir, "peak.csv") }, new { name = "OffPeakWalkToTransit", file = Path.Combine(dir, "offpeak.csv") },
                     new { name = "PeakDriveToTransit", file = Path.Combine(dir, "peak.csv") }, new { name = "OffPeakDriveToTransit", file = Path.Combine(dir, "offpeak.csv") },
                     new { name = "DistanceMatrixOD", file = Path.Combine(dir, "highway.csv") }, new { name = "NonMotorized", file = Path.Combine(dir, "nonmotorized.csv") },
-                    Highway(dir),
+                    new { name = "Highway", file = Path.Combine(dir, "highway.csv"), startTime = 0.0, endTime = 15.5 },
+                    new { name = "HighwayLate", file = Path.Combine(dir, "late.csv"), startTime = 16.0, endTime = 23.5 },
                 }
             },
         };
+        JobTestSupport.WriteMatrix(Path.Combine(dir, "late.csv"), 3, new[] { "daptime", "a2ptime", "a3ptime", "dapdist", "a3pdist" },
+            (o, d) => Enumerable.Repeat(o == 2 || d == 2 ? 3.0 : 10.0, 5).ToArray());
         return JobTestSupport.Build(dir, "stopdest", config).Run();
     }
 
