@@ -913,9 +913,9 @@ namespace ModelComponent
             // The result is used as the first index into both the time-of-day table and the pairs
             // table, so it must fall in 0..2.
             int tourDurationType = MonteCarlo.ChooseAmongWeightedAlternatives(distributionsByTourDuration, 1.0, randomIndex);
-            // The same random index drives both draws, so the duration type and the
-            // arrival/departure cell are correlated for a given tour rather than independent.
-            int arrDepIndex = MonteCarlo.ChooseAmongWeightedAlternatives(timeOfDayProbabilitiesByTourDuration[tourDurationType], 1.0, randomIndex);
+            // The cell takes its own draw, the index just below the tour's (the stop draws use the
+            // ones above it), so it does not follow from the duration type's draw.
+            int arrDepIndex = MonteCarlo.ChooseAmongWeightedAlternatives(timeOfDayProbabilitiesByTourDuration[tourDurationType], 1.0, randomIndex - 1);
 
             int[] pair = arrivalDeparturePairsByDurationAndSimulationDistribution[tourDurationType][arrDepIndex];
             arrival = pair[0];

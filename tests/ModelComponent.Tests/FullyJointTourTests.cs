@@ -186,6 +186,35 @@ def tdc():  # every tour a medium one in cell 10 (slots 26..29), three stops on 
             Assert.Contains(halves, h => h.Count(n => n > 0) > 1);
         }
 
+        /// <summary>
+        /// Short and medium tours half each, each with two cells of its grid half each: every
+        /// pair of arrival and departure slots comes out.
+        /// </summary>
+        [Fact]
+        public void TourDestinationChoiceFullyJoint_DrawsTheTimeOfDayCellApartFromTheDurationType()
+        {
+            string dir = SetupHouseholds(@"logsum(); tdc()
+c = json.load(open('tdc.json'))
+for r in c['dataReferences']:
+    if r['name'] == 'DistributionByTourDuration': r['values'] = [0.5, 0.5, 0.0]
+    if r['name'].endswith('ShortTours'): r['values'][0][:2] = [0.5, 0.5]
+    if r['name'].endswith('MediumTours'): r['values'][2][2:] = [0.5, 0.5]
+save('tdc', c)");
+            JobTestSupport.WriteDbf(Path.Combine(dir, "fjtours.dbf"), new[] { "person1Id", "tourId", "tourPurp", "hhId", "homeZoneId", "nAdults", "nChildren", "xFtwInTour" },
+                new object[] { 202, 20, 264, 20, 1, 2, 1, 1 });
+            var factory = new RunnableComponentFactory(new PythonManager());
+            var tdc = (TourDestinationChoiceFullyJoint)factory.CreateRunnableComponent(Path.Combine(dir, "tdc.py"), dir);
+            tdc.TourModeChoiceLogsum = (TourModeChoiceLogit)factory.CreateRunnableComponent(Path.Combine(dir, "logsum.py"), dir);
+            tdc.Run();
+
+            var pairs = Enumerable.Range(0, 200).Select(i =>
+            {
+                tdc.SimulateArrivalAndDepatureTourPeriods(out double arrival, out double departure, i);
+                return arrival + "-" + departure;
+            });
+            Assert.Equal(new[] { "10-11", "26-29", "28-32", "8-8" }, pairs.Distinct().OrderBy(p => p));
+        }
+
         private static long Slots(int first, int last) => ((1L << (last - first + 1)) - 1) << first;
 
         /// <summary>The link rows of a tour (persTourId is the tour's person1Id).</summary>
