@@ -53,13 +53,6 @@ namespace ModelComponent
 
       // prepare output data file
 		  DbfDataReference perModeledDataRef = DataReferences["PersonModeledData"] as DbfDataReference;
-      int col_tourCount = perModeledDataRef.GetDataOffset("tourCount");
-      int col_slotsUsed = perModeledDataRef.GetDataOffset("slotsUsed");
-      int col_slotsArriv = perModeledDataRef.GetDataOffset("slotsArriv");
-      int col_slotsDeprt = perModeledDataRef.GetDataOffset("slotsDeprt");
-
-      // map destination columns
-      int?[] destMap = perModeledDataRef.MapDestinationColumnsFromSource(dapDataRef);
 
       // define output columns
       var outColumns = new List<DbfDataReference.ColumnDefinition>();
@@ -79,6 +72,13 @@ namespace ModelComponent
       try
       {
         perModeledDataRef.OpenFileForWriting(outColumns);
+        int col_tourCount = perModeledDataRef.GetDataOffset("tourCount");
+        int col_slotsUsed = perModeledDataRef.GetDataOffset("slotsUsed");
+        int col_slotsArriv = perModeledDataRef.GetDataOffset("slotsArriv");
+        int col_slotsDeprt = perModeledDataRef.GetDataOffset("slotsDeprt");
+
+        // map destination columns
+        int?[] destMap = perModeledDataRef.MapDestinationColumnsFromSource(dapDataRef);
 
         List<IList> dapChunk = null;
         int? homeZoneId = null;

@@ -111,12 +111,6 @@ namespace ModelComponent
             }
 
 
-            int outputZoneOffset = results.GetDataOffset("personId");
-            int outputHhZoneOffset = results.GetDataOffset("hhId");
-            int outHhZonOffset = results.GetDataOffset("homeZoneId");
-            int outputZonAltOffset = results.GetDataOffset("schZoneId");
-            int outputSchTypeOffset = results.GetDataOffset("schType");
-
             // Filled in by the chunker with the group's home zone value. Each chunk holds the
             // children sharing one home zone, so zone-level arrays are built once per chunk.
             int? startSegmentRow = null;  //THIS IS A FLAG TO USE TO STORE THE SEGMENT STARTING ROW SO WHEN COMPUTING VALUES WE NEED TO DO THAT ONLY ONCE PER SEGMENT
@@ -144,6 +138,11 @@ namespace ModelComponent
             {
                 using (results.OpenFileForWriting(columnsToKeep))
                 {
+                    int outputZoneOffset = results.GetDataOffset("personId");
+                    int outputHhZoneOffset = results.GetDataOffset("hhId");
+                    int outHhZonOffset = results.GetDataOffset("homeZoneId");
+                    int outputZonAltOffset = results.GetDataOffset("schZoneId");
+                    int outputSchTypeOffset = results.GetDataOffset("schType");
                     int hhZone = -1;
 
                     List<IList> dataChunk = new List<IList>();

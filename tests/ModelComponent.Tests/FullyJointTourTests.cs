@@ -34,7 +34,7 @@ def save(name, cfg): json.dump(cfg, open(name + '.json', 'w'))
 def prefjt():
     save('prefjt', {'instantiationType': 'DataAssemblyComponent', 'modelComponentName': 'PreFJTDataAssembly', 'dataReferences': [
         dbf('TodToursDAPFirst', 'tours1.dbf'), dbf('TodToursDAPSecond', 'tours2.dbf'), dbf('SchoolEscortTours', 'escort.dbf'), dbf('DAP', 'dap.dbf'),
-        dbf('PersonModeledData', 'personmodeled.dbf', ['personId', 'hhId', 'homeZoneId', 'DAPId', 'tourCount', 'slotsUsed', 'slotsArriv', 'slotsDeprt'])]})
+        dbf('PersonModeledData', 'personmodeled.dbf')]})
 GI = ['noCarsInHh', 'workersGTcars', 'hhSizeEqualsTwo', 'nochildreninHh', 'oneAdultinHh', 'gt2AdultsinHH', 'All_Adults_MND', 'gt1Child_NoPrevTour',
       'gt1Adult_NoPrevTour', 'gt1HhMember_NoPrevTour', 'xchildrenInHH', 'xchildren_MND', 'total_DAP', 'noPrevTour']
 GD = ['maxWinChildren', 'maxWinAdults', 'maxWinHH', 'maxWinHHInc', 'maxWinHHInc4', 'maxWinMixAdltChld']
