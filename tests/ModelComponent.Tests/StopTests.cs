@@ -154,7 +154,8 @@ public class StopTests
 
     /// <summary>
     /// Stops in StopGeneration's layout: on person 11's work tour (zone 1 to 3) a work and a school
-    /// stop on the way out and a shopping stop back; on person 12's shopping tour by walk to
+    /// stop on the way out and a shopping stop back; on his second (19-21) a shopping stop out;
+    /// on person 12's shopping tour by walk to
     /// transit one each way; on person 11's work-based subtour (from zone 3, in the column order
     /// WorkBasedSubTour writes) one meal stop.
     /// </summary>
