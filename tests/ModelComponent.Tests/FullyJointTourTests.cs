@@ -165,14 +165,9 @@ def tdc():  # every tour a medium one in cell 10 (slots 26..29), three stops on 
         public void TourDestinationChoiceFullyJoint_ChoosesAZoneForEachFullyJointTourWithTheLogsumOfItsSimulatedDay()
         {
             string dir = SetupHouseholds("logsum(); tdc()");
-            JobTestSupport.WriteDbf(Path.Combine(dir, "fjtours.dbf"), new[] { "person1Id", "tourId", "tourPurp", "hhId", "homeZoneId", "nAdults", "nChildren", "xFtwInTour" },
-                new object[] { 202, 20, 264, 20, 1, 2, 1, 1 }, new object[] { 101, 30, 2, 10, 1, 1, 0, 1 },   // a work tour: not fully joint
+            var tdc = RunDestinations(dir, new object[] { 202, 20, 264, 20, 1, 2, 1, 1 },
+                new object[] { 101, 30, 2, 10, 1, 1, 0, 1 },   // a work tour: not fully joint
                 new object[] { 302, 20, 320, 30, 2, 2, 0, 1 });
-            var factory = new RunnableComponentFactory(new PythonManager());
-            var tdc = (TourDestinationChoiceFullyJoint)factory.CreateRunnableComponent(Path.Combine(dir, "tdc.py"), dir);
-            tdc.TourModeChoiceLogsum = (TourModeChoiceLogit)factory.CreateRunnableComponent(Path.Combine(dir, "logsum.py"), dir);
-
-            tdc.Run();
 
             var destinations = Read(dir, "fjdest");
             Assert.Equal(new[] { "202 20 264 20 1 3", "302 20 320 30 2 4" }, destinations.Select(r => string.Join(" ", r.Cast<object>().Take(6))));
@@ -200,12 +195,7 @@ for r in c['dataReferences']:
     if r['name'].endswith('ShortTours'): r['values'][0][:2] = [0.5, 0.5]
     if r['name'].endswith('MediumTours'): r['values'][2][2:] = [0.5, 0.5]
 save('tdc', c)");
-            JobTestSupport.WriteDbf(Path.Combine(dir, "fjtours.dbf"), new[] { "person1Id", "tourId", "tourPurp", "hhId", "homeZoneId", "nAdults", "nChildren", "xFtwInTour" },
-                new object[] { 202, 20, 264, 20, 1, 2, 1, 1 });
-            var factory = new RunnableComponentFactory(new PythonManager());
-            var tdc = (TourDestinationChoiceFullyJoint)factory.CreateRunnableComponent(Path.Combine(dir, "tdc.py"), dir);
-            tdc.TourModeChoiceLogsum = (TourModeChoiceLogit)factory.CreateRunnableComponent(Path.Combine(dir, "logsum.py"), dir);
-            tdc.Run();
+            var tdc = RunDestinations(dir, new object[] { 202, 20, 264, 20, 1, 2, 1, 1 });
 
             var pairs = Enumerable.Range(0, 200).Select(i =>
             {
@@ -213,6 +203,17 @@ save('tdc', c)");
                 return arrival + "-" + departure;
             });
             Assert.Equal(new[] { "10-11", "26-29", "28-32", "8-8" }, pairs.Distinct().OrderBy(p => p));
+        }
+
+        /// <summary>Runs TourDestinationChoiceFullyJoint, with its logsum, on these tours.</summary>
+        private static TourDestinationChoiceFullyJoint RunDestinations(string dir, params object[][] tours)
+        {
+            JobTestSupport.WriteDbf(Path.Combine(dir, "fjtours.dbf"), new[] { "person1Id", "tourId", "tourPurp", "hhId", "homeZoneId", "nAdults", "nChildren", "xFtwInTour" }, tours);
+            var factory = new RunnableComponentFactory(new PythonManager());
+            var tdc = (TourDestinationChoiceFullyJoint)factory.CreateRunnableComponent(Path.Combine(dir, "tdc.py"), dir);
+            tdc.TourModeChoiceLogsum = (TourModeChoiceLogit)factory.CreateRunnableComponent(Path.Combine(dir, "logsum.py"), dir);
+            tdc.Run();
+            return tdc;
         }
 
         private static long Slots(int first, int last) => ((1L << (last - first + 1)) - 1) << first;
